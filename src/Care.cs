@@ -96,7 +96,7 @@ namespace PegasusMod
 
             // A ridden pegasus too hungry to carry lets go of its rider, but
             // only on the ground: it never lets go in the air.
-            if (p.Data.Food <= 0f && p.Rider >= 0 && !p.Air && p.Break == PegasusBreak.Intact)
+            if (p.Data.Food <= 0f && p.Rider >= 0 && !p.Air && p.Break == Breaking.None)
             {
                 // The rider is dropped first and then the change is sent so other clients see it.
                 p.SetRider(-1);

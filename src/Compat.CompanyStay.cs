@@ -17,7 +17,7 @@ namespace PegasusMod
         /// <summary>
         /// Key of the other mod in the chainloader, used both to detect it and to read its config.
         /// </summary>
-        private const string Guid = "nine78.companyrnd";
+        private const string Guid = "solnebex.companyrnd";
         private const string Scene = "CompanyBuilding";
 
         private static bool back;

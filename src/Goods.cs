@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
-using GrabbableObject = global::GrabbableObject;
 using Object = UnityEngine.Object;
 
 namespace PegasusMod;

@@ -76,7 +76,7 @@ internal class Hud : MonoBehaviour
                 ? new Color(0.65f, 0.85f, 1f, 0.9f) : new Color(1f, 0.45f, 0.25f, 0.95f));
 
             // falling off shows first
-            if (ridden.Break != Pegasus.Broken.Fine)
+            if (ridden.Break != Breaking.None)
             {
                 Text(new Rect(0f, bar.y - 42f * scale, Screen.width, 34f * scale),
                     "Hold on!    E: jump off while it's still low",

@@ -36,7 +36,7 @@ namespace PegasusMod
             // Hung Tall below At so the top of the net sits at At.
             Net_.transform.localPosition = At - Vector3.up * Tall;
             Net_.transform.localRotation = Quaternion.LookRotation(Out);
-            Shape.Haynet.Build(Net_.transform, Tall);
+            Shape.Haynet.Build(Net_.transform, Tall, Net_.layer);
             Shape.Haynet.Paint(Net_.transform);
             hay = Net_.transform.Find("Hay");
             float depth = Mathf.Abs(At.z - Hull);

@@ -149,7 +149,7 @@ internal static class Riding {
 			}
 			var mounted = Pegasus.RiddenBy(__instance);
 			if (mounted != null) {
-				if (mounted.Break != Pegasus.SpookLevel.Calm) {
+				if (mounted.Break != Breaking.None) {
 					if (Wild.CanBail(mounted)) {
 						Net.Act("bail", mounted.Id);
 					} else {

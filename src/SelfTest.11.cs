@@ -88,7 +88,7 @@ namespace PegasusMod
 			yield return Wait(4f);
 
 			// the outdoor node with the most open ground round it
-			Check("the moon's limits are known", () => Area.Set ? null : "not found");
+			Check("the moon's limits are known", () => Area.Known ? null : "not found");
 			// Enemies already out are despawned, and both outdoor power caps are set to zero, so
 			// the ride measurements run with nothing else on the moon.
 			foreach (var mob in UnityEngine.Object.FindObjectsOfType<EnemyAI>())
@@ -119,7 +119,7 @@ namespace PegasusMod
 			// -1 means an empty jar, as the open check below shows.
 			var id = jar.Peg;
 
-			Check("a new jar has a named pegasus with a coat number", () => id >= 0 && Store.IsSet(id) && !string.IsNullOrEmpty(Store.Get(id).Coat.ToString()) && Store.Get(id).Name.Length > 0 ? null : "id " + id);
+			Check("a new jar has a named pegasus with a coat number", () => id >= 0 && Store.All.ContainsKey(id) && !string.IsNullOrEmpty(Store.Get(id).Coat.ToString()) && Store.Get(id).Name.Length > 0 ? null : "id " + id);
 			Check("the jar saves which pegasus it holds", () => jar.GetItemDataToSave() == id ? null : "saves " + jar.GetItemDataToSave());
 			Check("the jar stands on the ground, and the game's searches find it", () => !jar.isHeld && jar.NetworkObject.IsSpawned && UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Contains(jar) ? null : "not found");
 
@@ -161,7 +161,7 @@ namespace PegasusMod
 			// wingJoint is divided by scale and compared with 75% of the tallest renderer top
 			// above its origin. With no renderers, the check passes.
 			Check("the wings join its body high on the shoulders", () => p.Body.renderers.Length == 0 || p.wingJoint.y / p.transform.localScale.y > 0.75f * p.Body.renderers.Max(r => r.bounds.max.y - p.transform.position.y) ? null : "wings at " + p.wingJoint.y.ToString("0.00"));
-			Check("getting on", () => p.Rider == me ? null : "rider " + (p.Rider == null ? "none" : p.Rider.playerUsername));
+			Check("getting on", () => p.RiderPlayer == me ? null : "rider " + (p.RiderPlayer == null ? "none" : p.RiderPlayer.playerUsername));
 			Check("the rider is on its back", () => me.transform.position.y > p.transform.position.y ? null : "rider below it");
 			Check("the rider isn't marked as seated, can use items, and can't walk", () => !me.inSpecialInteractAnimation && me.disableMoveInput ? null : "inSpecialInteractAnimation " + me.inSpecialInteractAnimation + ", disableMoveInput " + me.disableMoveInput);
 			yield return Picture("04-mounted", () => p.transform.position, p.Yaw + 70f, 5.5f, 0.8f, ground: false);
@@ -324,7 +324,7 @@ namespace PegasusMod
 			yield return Wait(0.5f);
 			me.TeleportPlayer(open + Vector3.up * 0.2f, false, 0f, false, true);
 			yield return Wait(0.5f);
-			Check("being teleported takes the rider off", () => p.Rider == null ? null : "still ridden");
+			Check("being teleported takes the rider off", () => p.RiderPlayer == null ? null : "still ridden");
 			Note("it was " + Vector3.Distance(p.transform.position, p.Home).ToString("0") + " m from its jar when its rider got off");
 			Check("home is exactly where its jar is", () => Flat(p.Home - jar.transform.position) < 0.01f ? null : Flat(p.Home - jar.transform.position).ToString("0.00") + " m off");
 			Check("it's due back at its jar in 1 to 3 minutes", () => { var due = p.Mind.ReturnAt - Time.time; return due >= 60f && due <= 180f ? null : "due in " + due.ToString("0") + " s"; });
@@ -461,7 +461,7 @@ namespace PegasusMod
 			sor.EndGameServerRpc((int)me.playerClientId);
 			yield return Until(() => sor.inShipPhase, 90f);
 			yield return Wait(3f);
-			Check("a pegasus left outdoors is gone for good", () => !Store.IsSet(id) ? null : "still kept");
+			Check("a pegasus left outdoors is gone for good", () => !Store.All.ContainsKey(id) ? null : "still kept");
 			Plugin.C.PutAway.Value = putAway;
 			Check("its forgotten jar is gone too", () => !UnityEngine.Object.FindObjectsOfType<Jar>().Any(j => !j.isInShipRoom) ? null : "a jar is still out");
 			if (WithRnd)
@@ -469,7 +469,7 @@ namespace PegasusMod
 				yield return BenchPart();
 			}
 
-			Check("no errors from this mod", () => String.Join("; ", Errors));
+			Check("no errors from this mod", () => errors.Count == 0 ? null : String.Join("; ", errors));
 
 			// how far it is from a point to the nearest thing in the way, all round
 			float OpenGround(Vector3 at)
