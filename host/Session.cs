@@ -92,8 +92,9 @@ public sealed class Session : IDisposable
         {
             case "land":
                 var weather = w.Length > 2 ? Enum.Parse<LevelWeatherType>(w[2], true) : LevelWeatherType.None;
-                o.AppendLine(World.Land(w.Length > 1 ? w[1] : null, weather)
-                    ? $"Landed on {StartOfRound.Instance.currentLevel.PlanetName} ({weather})" : "The ship can't land now");
+                var landed = World.Land(w.Length > 1 ? w[1] : null, weather);
+                Frames.Step();
+                o.AppendLine(landed ? $"Landed on {StartOfRound.Instance.currentLevel.PlanetName} ({weather})" : "The ship can't land now");
                 break;
             case "leave":
                 o.AppendLine(World.Leave() ? "The ship has left and is in orbit" : "The ship isn't landed");
