@@ -235,6 +235,10 @@ public sealed class Session : IDisposable
         if (!string.IsNullOrEmpty(tip)) o.AppendLine("[tip] " + tip.Replace("\n", " / "));
         foreach (var t in HUDManager.Instance.Tips) o.AppendLine("[game] " + t);
         HUDManager.Instance.Tips.Clear();
+        foreach (var n in HUDManager.Instance.Scanned) o.AppendLine("[scan] " + n);
+        HUDManager.Instance.Scanned.Clear();
+        if (Object.FindObjectOfType<StormyWeather>()?.setStaticToObject?.GetComponent<GrabbableObject>() is { } charged)
+            o.AppendLine("[storm] Static electricity crackles round the " + charged.itemProperties.itemName);
         string last = null;
         // The mod draws each text twice, a shadow and then the text.
         foreach (var d in GUI.Drawn)
@@ -250,10 +254,10 @@ public sealed class Session : IDisposable
         foreach (var p in Pegasus.All.Where(p => p != null))
         {
             var d = p.Data;
-            o.AppendLine($"Pegasus {d?.Name ?? "?"}: {(d?.Wild == true ? "wild" : "tame")}, at {p.transform.position} {(p.Air ? "flying" : "on the ground")}, speed {p.Vel.magnitude:0.0}, stamina {p.Stamina:0.00}, food {d?.Food:0.00}, health {d?.Health:0.00}, rider {(p.RiderPlayer != null ? p.RiderPlayer.playerUsername : "none")}, bags {p.Bagged.Count}/{d?.Bags}, tries {d?.Tries}, breaking {p.Break}, rests {Mathf.Max(0f, p.RestUntil - Time.time):0} s, coat {d?.Coat} ({(d != null ? new Coat(d.Coat).Describe() : "")}){(p.Dead ? ", dead" : p.Dying ? ", dying" : "")}, {Vector3.Distance(p.transform.position, p.Home):0.0} m from home");
+            o.AppendLine($"Pegasus {d?.Name ?? "?"}: {(d?.Wild == true ? "wild" : "tame")}, at {p.transform.position} {(p.Air ? "flying" : "on the ground")}, speed {p.Vel.magnitude:0.0}, stamina {p.Stamina:0.00}, food {d?.Food:0.00}, health {d?.Health:0.00}, rider {(p.RiderPlayer != null ? p.RiderPlayer.playerUsername : "none")}, bags {p.Bagged.Count}/{d?.Bags}, tries {d?.Tries}, breaking {p.Break}, rests {Mathf.Max(0f, p.RestUntil - Time.time):0} s, coat {d?.Coat} ({(d != null ? new Coat(d.Coat).Describe() : "")}{(p.Anim?.Look?.Texture != null ? ", painted" : "")}), sounds {p.GetComponent<AudioSource>()?.Played.Count ?? 0}{(p.Dead ? ", dead" : p.Dying ? ", dying" : "")}, {Vector3.Distance(p.transform.position, p.Home):0.0} m from home");
         }
         foreach (var j in Object.FindObjectsOfType<Jar>())
-            o.AppendLine($"Jar at {j.transform.position}: {(j.Peg > 0 ? "holds " + Store.Get(j.Peg).Name : j.Peg < 0 ? "empty" : "not decided")}{(j.isHeld ? ", held" : "")}{(j.isInShipRoom ? ", in the ship" : "")}");
+            o.AppendLine($"Jar at {j.transform.position}: {(j.Peg > 0 ? "holds " + Store.Get(j.Peg).Name + $" (coat {new Coat(Store.Get(j.Peg).Coat).Describe()}{(j.GetComponentInChildren<PegAnim>()?.Look?.Texture != null ? ", painted" : "")})" : j.Peg < 0 ? "empty" : "not decided")}{(j.isHeld ? ", held" : "")}{(j.isInShipRoom ? ", in the ship" : "")}");
         foreach (var g in Object.FindObjectsOfType<GrabbableObject>().Where(g => g is not Jar))
             o.AppendLine($"Item {g.itemProperties.itemName} at {g.transform.position}: value {g.scrapValue}, weight {g.itemProperties.weight:0.00}{(g.isHeld ? ", held" : "")}{(g.isInShipRoom ? ", in the ship" : "")}{(Pegasus.All.Any(p => p.Packed.Contains(g)) ? ", packed" : "")}");
         o.AppendLine($"Haynet: {Haynet.Hay:0.00}");

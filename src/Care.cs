@@ -1,3 +1,4 @@
+using System.Linq;
 using HarmonyLib;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -232,6 +233,46 @@ namespace PegasusMod
                 {
                     Net.Act("hurt", __state.Item1.Id, (ulong)damageNumber);
                 }
+            }
+        }
+
+        // The storm and what its bags hold: a metal tool in them is never the target, metal scrap
+        // is, and a strike that lands on its back takes LightningDamage of its health.
+        [HarmonyPatch(typeof(StormyWeather))]
+        internal static class StormPatches
+        {
+            [HarmonyPrefix]
+            [HarmonyPatch("Update")]
+            static void Aim(StormyWeather __instance)
+            {
+                var g = __instance.targetingMetalObject;
+                if (g != null && !g.itemProperties.isScrap && Pegasus.All.Any(p => p != null && p.Packed.Contains(g)))
+                    __instance.targetingMetalObject = null;
+            }
+
+            [HarmonyPrefix]
+            [HarmonyPatch("LightningStrike")]
+            static void Strike(Vector3 strikePosition, bool useTargetedObject, out (Pegasus, Vector3) __state)
+            {
+                // Every machine strikes at the same point, so the scrap aimed at is found by where it is.
+                Pegasus p = useTargetedObject
+                    ? Pegasus.All.FirstOrDefault(x => x != null && !x.Dead && x.Packed.Any(g => g != null
+                        && g.itemProperties.isScrap && Vector3.Distance(g.transform.position, strikePosition) < 1f))
+                    : null;
+                // Recorded before the game's blast, which may kill someone beside it.
+                if (p != null) CoronerSupport.Struck(strikePosition);
+                __state = (p, strikePosition);
+            }
+
+            [HarmonyPostfix]
+            [HarmonyPatch("LightningStrike")]
+            static void Struck(StormyWeather __instance, (Pegasus, Vector3) __state)
+            {
+                // The game puts the strike's sound half a metre over where it landed; anything over
+                // its back takes the strike instead, and then it is safe.
+                var at = __instance.targetedStrikeAudio.transform.position - Vector3.up * 0.5f;
+                if (__state.Item1 != null && Net.IsHost && Vector3.Distance(at, __state.Item2) < 1f)
+                    Hurt(__state.Item1, Plugin.C.LightningDamage.Value / 100f);
             }
         }
     }

@@ -122,6 +122,10 @@ internal class Pegasus : MonoBehaviour
         new() { Forward = -0.95f, Up = 1.5f, Size = 0.42f }
     ];
     internal PegAnim Anim;
+    // The self-test's view of it: the renderers its body is drawn with, and where its wings join it.
+    internal struct Parts { internal Renderer[] renderers; }
+    internal Parts Body => new() { renderers = GetComponentsInChildren<Renderer>() };
+    internal Vector3 wingJoint;
     private float bank, pitch, sendAt, sinceTakeOff, askAt, checkAt;
     private static readonly float[] gallop = [0.05f, 0.2f, 0.35f, 0.5f];
     private static readonly float[] walk = [0f, 0.25f, 0.5f, 0.75f];

@@ -26,6 +26,9 @@ public class Plugin : BaseUnityPlugin
     Version = "0.1.1";
   internal static ManualLogSource Log;
   internal static Cfg C;
+  // For the self-test: the game's lit shader, and the rider's flag on the player's body animator.
+  internal static Shader Shader => Shader.Find("HDRP/Lit");
+  internal const string Riding = "Riding";
 
   private void Awake()
   {

@@ -12,7 +12,7 @@ namespace PegasusMod
         {
             yield return PutJar(p, jar, spot);
             Stand(p, spot);
-            Check("made-up: the test spot is safe to start with", () => p.Hazarded);
+            Check("made-up: the test spot is safe to start with", () => Hazard.Body(p.transform.position, 0f) ? "it's in a hazard" : null);
 
             // Both boxes are 30 m wide, so the pool spans x +7 to +37 from the spot and the pit x
             // −39 to −9, leaving the spot itself 7 m and 9 m clear of them.
@@ -31,11 +31,9 @@ namespace PegasusMod
             Hazard.Forget();
 
             Check("made-up: water and deadly places are both found",
-                () => p.Hazarded == "deep water" && p.GotHurts ? null : $"found {p.Hazarded ?? "nothing"}");
+                () => new WaterChecks { spot = spot, pool = pool, pit = pit }.HazardsFound());
             Check("made-up: past the edge of the map isn't safe", () =>
-                Mathf.Abs(p.DerelictZ) > 300f
-                && Hazard.Ground(new Vector3(spot.x + 8f, 0f, p.DerelictZ), 50f) == null
-                    ? null : "past the edge counts as safe");
+                new WaterChecks { spot = spot }.FarUnsafe());
             Picks(spot, "made-up", true);
 
             yield return Roam(p, 60f, "made-up");
@@ -50,16 +48,15 @@ namespace PegasusMod
             // real flat movement away from it.
             var wet = Hazard.Body(p.transform.position, 0f);
             float started = Time.time;
-            yield return Until(() => p.Hazarded == null, 15f);
+            yield return Until(() => !Hazard.Body(p.transform.position, 0f), 15f);
             Note($"{"made-up"}: it got out of the water in {Time.time - started:0.0} s");
             Check("made-up: if it's in water, it gets out", () =>
-                p.Hazarded == null && Flat(Hazard.Body(p.transform.position, 0f) - wet) >= 2.6f
-                    ? null : "it's still in the water");
+                new WaterChecks { p = p, wet = wet }.CameOut());
 
             // ... and then somewhere it can stand.
-            yield return Until(() => p.Air == 0, 20f);
+            yield return Until(() => !p.Air, 20f);
             Check("made-up: then it's somewhere safe",
-                () => Hazard.Body(p.transform.position, 0f) == null ? null : "it's still somewhere unsafe");
+                () => !Hazard.Body(p.transform.position, 0f) ? null : "it's still somewhere unsafe");
 
             // With its jar under water, it hovers right above it.
             p.Mind.ReturnAt = Time.time;
@@ -69,9 +66,7 @@ namespace PegasusMod
             float top = pool.transform.position.y + 1.5f;
             Note($"{"made-up"}: with its jar under water, it's {Flat(p.transform.position - jar.transform.position):0.000} m to the side, {p.transform.position.y - top:0.00} m above the water, in the air {p.Air}");
             Check("made-up: if its jar is under water, it hovers right above it instead",
-                () => Flat(p.transform.position - jar.transform.position) <= 0.05f
-                    && p.transform.position.y <= top + 0.25f && p.Air == 0
-                        ? null : "it isn't right above its jar");
+                () => new WaterChecks { p = p, jar = jar, returns = returns, top = top }.Hovering());
             // Raising the water by 1.5 m while asking for only 1.2 m of climb leaves 0.3 m of
             // slack.
             pool.transform.position += Vector3.up * 1.5f;
@@ -88,7 +83,7 @@ namespace PegasusMod
             yield return Until(() => p.Mind.Returns > returns, 60f);
             yield return Wait(0.3f);
             Check("made-up: once the water's gone, it goes back exactly to its jar",
-                () => p.Hazarded == null && Flat(p.transform.position - jar.transform.position) <= 1E-4f
+                () => !Hazard.Body(p.transform.position, 0f) && Flat(p.transform.position - jar.transform.position) <= 1E-4f
                     && Mathf.Abs(p.transform.position.y - jar.transform.position.y) <= 0.5f
                         ? null : "it isn't back at its jar");
 
@@ -129,35 +124,34 @@ namespace PegasusMod
         {
             // x is filled inside the lambda, so the early exit below relies on Check running it
             // right away.
-            string x = null;
+            var r = new RestoreChecks();
             Check("reload: the setup's details are there", () =>
-                (x = File.Exists(ExpectedPath) ? File.ReadAllText(ExpectedPath) : null) == null
-                    ? "nothing was saved before reloading" : null);
-            if (x == null)
+                !File.Exists(ExpectedPath)
+                    ? "nothing was saved before reloading" : r.Read());
+            if (r.x == null)
                 yield break;
 
             // The saved details are used once, so a later run can't mistake them for its own.
             File.Delete(ExpectedPath);
 
-            Check("after loading: both have the same names and coats", () => SameNamesAndCoats(x));
-            Check("after loading, in orbit: one is in its jar in the ship, and the other isn't here", () => InOrbitAsSaved(x));
+            Check("after loading: both have the same names and coats", () => r.Known());
+            Check("after loading, in orbit: one is in its jar in the ship, and the other isn't here", () => r.OnlyShips());
 
             yield return Land(company);
             yield return Until(() => Pegasus.All.Count > 0, 12f);
             yield return Wait(3f);
-            Check("after loading, at the Company: each is back where it was, with one of each", () => WhereSaved(x));
+            Check("after loading, at the Company: each is back where it was, with one of each", () => r.OtherOut());
 
-            var jars = Object.FindObjectsOfType<Jar>();
+            r.jars = Object.FindObjectsOfType<Jar>();
             // Its own jar is the one whose Pegasus id appears in the saved details.
-            var own = jars.FirstOrDefault(j => x.Contains(j.PegasusId.ToString()));
+            r.own = r.jars.FirstOrDefault(r.HomeToOther);
             Check("after loading: there are two jars, and the empty one is home to the one outdoors",
-                () => jars.Length == 2 && own != null && own.IsStolen && !own.IsOpen && own.Pegasus != null
-                    ? null : $"{jars.Length} jars, the empty one doesn't match");
-            Check("after loading: that jar is where it was left", () => JarWhereSaved(own, x));
+                () => r.Jars());
+            Check("after loading: that jar is where it was left", () => r.Placed());
 
             yield return Leave();
             yield return Wait(4f);
-            Check("after loading, back in orbit: both are still saved, unchanged", () => StillSaved(x));
+            Check("after loading, back in orbit: both are still saved, unchanged", () => r.Reloaded());
         }
     }
 }

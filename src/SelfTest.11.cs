@@ -133,7 +133,7 @@ namespace PegasusMod
 					yield return Picture(string.Format("00-icon-{0:0}-lamp{1}", angle, lamp), () => jar.transform.position, angle, 0.62f, 0.1f, true, lamp / 100f);
 				}
 			}
-			yield return Picture("01-jar", () => jar.transform.position, me.transform.eulerAngles.y + 90f, 0.9f, 0.25f, ground: false);
+			yield return Picture("01-jar", () => jar.transform.position, me.transform.eulerAngles.y + 90f, 0.9f, 0.25f, light: false);
 
 			// opening it lets it out, and the jar is empty for the next one
 			Net.Act("open", jar.NetworkObjectId);
@@ -146,8 +146,8 @@ namespace PegasusMod
 			// allows the feet half a scale off the ground.
 			Check("it stands on the ground", () => Pegasus.Ground(p.transform.position + Vector3.up * p.transform.localScale.y, 3f * p.transform.localScale.y, 3f * p.transform.localScale.y, out var _) ? null : "no ground under it");
 			Check("its feet are at its own height, and it's as big as it should be", () => Pegasus.Ground(p.transform.position + Vector3.up * p.transform.localScale.y, 3f * p.transform.localScale.y, 3f * p.transform.localScale.y, out var h) && Mathf.Abs(p.transform.position.y - h.point.y) < 0.5f * p.transform.localScale.y ? null : "at " + p.transform.position.y.ToString("0.00") + ", scale " + p.transform.localScale.x.ToString("0.00"));
-			yield return Picture("02-idle-side", () => p.transform.position, p.Yaw + 90f, 5f, 0.6f, ground: false);
-			yield return Picture("03-idle-front", () => p.transform.position, p.Yaw + 25f, 5f, 0.6f, ground: false);
+			yield return Picture("02-idle-side", () => p.transform.position, p.Yaw + 90f, 5f, 0.6f, light: false);
+			yield return Picture("03-idle-front", () => p.transform.position, p.Yaw + 25f, 5f, 0.6f, light: false);
 
 			// facing the way with the most room
 			var yaw0 = Enumerable.Range(0, 24).Select(i => i * 15f).OrderByDescending(Open).First();
@@ -164,7 +164,7 @@ namespace PegasusMod
 			Check("getting on", () => p.RiderPlayer == me ? null : "rider " + (p.RiderPlayer == null ? "none" : p.RiderPlayer.playerUsername));
 			Check("the rider is on its back", () => me.transform.position.y > p.transform.position.y ? null : "rider below it");
 			Check("the rider isn't marked as seated, can use items, and can't walk", () => !me.inSpecialInteractAnimation && me.disableMoveInput ? null : "inSpecialInteractAnimation " + me.inSpecialInteractAnimation + ", disableMoveInput " + me.disableMoveInput);
-			yield return Picture("04-mounted", () => p.transform.position, p.Yaw + 70f, 5.5f, 0.8f, ground: false);
+			yield return Picture("04-mounted", () => p.transform.position, p.Yaw + 70f, 5.5f, 0.8f, light: false);
 
 			// the player's own running speed, and the same with a full load
 			var run = me.movementSpeed * 2.25f;
@@ -185,7 +185,7 @@ namespace PegasusMod
 			keys.Move = Vector2.up;
 			yield return Wait(1.1f);
 			var partWay = Flat(p.Vel);
-			yield return Picture("05-gallop", () => p.transform.position, p.Yaw + 80f, 6f, 0.8f, ground: false);
+			yield return Picture("05-gallop", () => p.transform.position, p.Yaw + 80f, 6f, 0.8f, light: false);
 			var d = Flat(p.Vel);
 			Note("gallop: " + partWay.ToString("0.0") + " m/s after 1.1 s, " + d.ToString("0.0") + " m/s later, " + Flat(p.transform.position - from).ToString("0.0") + " m, playing " + p.Anim.Current + ", in the air " + p.Air);
 			// After 1.1 s it must be under 1.05 × run and still speeding up.
@@ -211,8 +211,8 @@ namespace PegasusMod
 			var hoverAt = p.transform.position;
 			yield return Wait(1f);
 			Check("with no keys pressed it hovers in one place", () => p.Air && Flat(p.Vel) < 0.3f && Flat(p.transform.position - hoverAt) < 0.5f ? null : "drift " + Flat(p.transform.position - hoverAt).ToString("0.00"));
-			Check("hovering plays the hovering animation", () => p.Anim.Current == "hoverstill" ? null : "playing " + p.Anim.Current);
-			yield return Picture("06-hover", () => p.transform.position, p.Yaw + 50f, 8f, 0.5f, ground: false);
+			Check("hovering plays the hovering animation", () => p.Anim.Current == "hover" ? null : "playing " + p.Anim.Current);
+			yield return Picture("06-hover", () => p.transform.position, p.Yaw + 50f, 8f, 0.5f, light: false);
 
 			// flight: a direction it has room for, so a test of its speed isn't
 			// mostly a test of the fences.
@@ -240,7 +240,7 @@ namespace PegasusMod
 			var top = Flat(p.Vel);
 			Note("flying with " + room.ToString("0") + " m of room: " + top.ToString("0.00") + " m/s, top speed " + Riding.TopSpeed(me, 0f).ToString("0.00"));
 			Check("it reaches the same top speed in the air", () => top > 0.92f * run && top < 1.08f * run ? null : "speed " + top.ToString("0.00"));
-			yield return Picture("07-fly", () => p.transform.position, p.Yaw + 60f, 9f, 1f, ground: false);
+			yield return Picture("07-fly", () => p.transform.position, p.Yaw + 60f, 9f, 1f, light: false);
 
 			// what the rider sees while flying
 			me.transform.rotation = Quaternion.Euler(0f, p.Yaw, 0f);
@@ -283,7 +283,7 @@ namespace PegasusMod
 			p.Stamina = 0.0001f;
 			yield return Wait(2f);
 			Check("with no stamina it glides down gently", () => p.Air && p.Vel.y < 0f ? null : "in the air " + p.Air + ", vertical speed " + p.Vel.y.ToString("0.0"));
-			yield return Picture("08-glide", () => p.transform.position, p.Yaw + 40f, 8f, 0.5f, ground: false);
+			yield return Picture("08-glide", () => p.transform.position, p.Yaw + 40f, 8f, 0.5f, light: false);
 			// The glide down gets up to 40 s.
 			yield return Until(() => !p.Air, 40f);
 			Check("it lands on the ground", () => !p.Air && Pegasus.Ground(p.transform.position, 5f, 5f, out var _) ? null : "in the air " + p.Air);
@@ -360,7 +360,7 @@ namespace PegasusMod
 					pictured = true;
 					// Only the first walking frame is pictured. Sampling pauses while Picture
 					// runs.
-					yield return Picture("09-wandering", () => p.transform.position, p.Yaw + 80f, 5f, 0.5f, ground: false);
+					yield return Picture("09-wandering", () => p.transform.position, p.Yaw + 80f, 5f, 0.5f, light: false);
 				}
 				yield return null;
 			}
@@ -418,12 +418,12 @@ namespace PegasusMod
 			spare.isInShipRoom = true;
 			Plugin.C.PutAway.Value = false;
 			var off = Net.PutAway();
-			Check("with it off, leaving doesn't put any away", () => off == -1 ? null : "put away " + off);
+			Check("with it off, leaving doesn't put any away", () => off == 0 ? null : "put away " + off);
 
 			Plugin.C.PutAway.Value = true;
 			spare.isInShipRoom = false;
 			var outside = Net.PutAway();
-			Check("an empty jar outside the ship isn't used", () => outside == -1 ? null : "put away " + outside);
+			Check("an empty jar outside the ship isn't used", () => outside == 0 ? null : "put away " + outside);
 
 			spare.isInShipRoom = true;
 			// Captured before LeaveBehind, which should put it away.
@@ -431,7 +431,7 @@ namespace PegasusMod
 			Net.LeaveBehind();
 			Check("with it on, it goes into an empty jar in the ship, and isn't forgotten", () => between != null && spare.Peg == id ? null : "spare holds " + spare.Peg);
 			yield return Wait(1f);
-			Check("then it isn't outdoors any more", () => !Store.Get(id).Outdoors ? null : "still outdoors");
+			Check("then it isn't outdoors any more", () => !Pegasus.All.Any(q => q.Data?.Id == id) ? null : "still outdoors");
 
 			// let out again; its own jar comes before another empty one
 			spare.Set(-1, null);
@@ -439,7 +439,7 @@ namespace PegasusMod
 			yield return Wait(1.5f);
 			jar.isInShipRoom = true;
 			var used = Net.PutAway();
-			Check("its own jar is used before another empty one", () => used == id && jar.Peg == id ? null : "put away " + used + ", jar holds " + jar.Peg);
+			Check("its own jar is used before another empty one", () => used == 1 && jar.Peg == id ? null : "put away " + used + ", jar holds " + jar.Peg);
 			// Marked outdoors again, and the spare is removed, so the departure test has a single
 			// jar.
 			jar.isInShipRoom = false;
@@ -451,7 +451,7 @@ namespace PegasusMod
 			Plugin.C.PutAway.Value = false;
 			Net.Act("open", jar.NetworkObjectId);
 			yield return Wait(1.5f);
-			Check("it comes out again, as the same pegasus", () => jar.Peg == -1 && Pegasus.All.Any(q => (long)q.Id == id) ? null : "jar holds " + jar.Peg);
+			Check("it comes out again, as the same pegasus", () => jar.Peg == -1 && Pegasus.All.Any(q => q.Data?.Id == id) ? null : "jar holds " + jar.Peg);
 			me.TeleportPlayer(sor.playerSpawnPositions[0].position, false, 0f, false, true);
 			me.isInElevator = true;
 			me.isInHangarShipRoom = true;

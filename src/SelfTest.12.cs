@@ -45,7 +45,7 @@ namespace PegasusMod {
             Note($"sit: knees {standing:0.00} m apart standing, {sitting:0.00} m riding (feet {feet:0.00} m), hips {hips:0.00} m above the ground, thighs drop {knees:0.00} of their length");
             Check("sit: its rider's legs are either side of it", () => legs[2].position.x < p.transform.position.x && legs[5].position.x > p.transform.position.x ? null : "both on one side");
             Check("sit: their thighs are bent forwards", () => legs[0].position.z > legs[1].position.z && legs[3].position.z > legs[4].position.z ? null : "they aren't");
-            Check("sit: they still aren't marked as seated", () => !p.Rider.isPlayerSitting ? null : "they are");
+            Check("sit: they still aren't marked as seated", () => !p.RiderPlayer.isPlayerSitting ? null : "they are");
 
             Transform[] bones = me.playerBodyAnimator.GetComponentsInChildren<Transform>(true);
             Transform head = bones.FirstOrDefault(b => b.name == "spine.004");
@@ -68,16 +68,16 @@ namespace PegasusMod {
                 // compared with DeltaAngle too.
                 float body = Mathf.DeltaAngle(p.Yaw, me.transform.eulerAngles.y);
                 float camera = Mathf.DeltaAngle(p.Yaw, me.gameplayCamera.transform.eulerAngles.y);
-                float hipsOff = Mathf.DeltaAngle(p.Yaw, Ground(Riding.HipsFacing(legs)));
-                float chest = Mathf.DeltaAngle(p.Yaw, Ground(Vector3.Cross(arms[1].position - arms[0].position, Vector3.up)));
+                float hipsOff = Mathf.DeltaAngle(p.Yaw, YawOf(Riding.HipsFacing(legs)));
+                float chest = Mathf.DeltaAngle(p.Yaw, YawOf(Vector3.Cross(arms[1].position - arms[0].position, Vector3.up)));
                 if (tip == Vector3.zero) {
                     // Picks the head-local axis closest to horizontal so its ground direction
                     // stays readable, and keeps that axis for every later turn.
                     tip = new[] { Vector3.right, Vector3.up, Vector3.forward }.OrderBy(a => Mathf.Abs(head.TransformDirection(a).y)).First();
-                    head0 = Ground(head.TransformDirection(tip));
+                    head0 = YawOf(head.TransformDirection(tip));
                     chest0 = chest;
                 }
-                float headTurn = Mathf.DeltaAngle(head0, Ground(head.TransformDirection(tip)));
+                float headTurn = Mathf.DeltaAngle(head0, YawOf(head.TransformDirection(tip)));
                 float left = p.transform.InverseTransformPoint(legs[2].position).x;
                 float right = p.transform.InverseTransformPoint(legs[5].position).x;
                 Note($"sit: looking {turn:0} degrees round (player {body:0}, camera {camera:0}): hips {hipsOff:0}, chest {chest - chest0:0}, head {headTurn:0}; feet at {left:0.00} and {right:0.00} m");
@@ -109,7 +109,7 @@ namespace PegasusMod {
             yield return Wait(1f);
             yield return new WaitForEndOfFrame();
             Check("sit: after getting off, their hips turn with them again", () => {
-                float off = Mathf.DeltaAngle(me.transform.eulerAngles.y, Ground(Riding.HipsFacing(legs)));
+                float off = Mathf.DeltaAngle(me.transform.eulerAngles.y, YawOf(Riding.HipsFacing(legs)));
                 return Mathf.Abs(off) < 15 ? null : $"hips {off:0} degrees off";
             });
         }

@@ -167,7 +167,7 @@ namespace PegasusMod
                     waited = 0f;
                 }
                 before = p.Mind.Now;
-                if (Hazard.Body(at))
+                if (Hazard.Body(at, 0f))
                 {
                     inside += Time.deltaTime;
                     // Keeps the failure message bounded. Positions stop being added once it passes
@@ -218,7 +218,7 @@ namespace PegasusMod
                     continue;
                 }
                 considered++;
-                if (Hazard.Body(n.position) || !Hazard.GroundBelow(n.position + Vector3.up * 0.5f, out _))
+                if (Hazard.Body(n.position, 0f) || !Hazard.GroundBelow(n.position + Vector3.up * 0.5f, out _))
                 {
                     bad++;
                 }
@@ -528,7 +528,7 @@ namespace PegasusMod
             {
                 // Up to 60, from 60 random samples within 30 m. Only samples that reach the
                 // navmesh can count.
-                if (NavMesh.SamplePosition(c + Random.insideUnitSphere * 30, out var p, 12, NavMesh.AllAreas) && Hazard.Body(p.position))
+                if (NavMesh.SamplePosition(c + Random.insideUnitSphere * 30, out var p, 12, NavMesh.AllAreas) && Hazard.Body(p.position, 0f))
                 {
                     n++;
                 }

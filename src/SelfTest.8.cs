@@ -15,6 +15,15 @@ internal static partial class SelfTest
     /// <summary>A spot set on a bench, the station beside it, and the pegasus to get on.</summary>
     private sealed partial class SeatChecks
     {
+        public Transform spot, bench;
+        public float floor;
+        public Vector3 up;
+        public int solid;
+        public ResearchStation station;
+        public Item item;
+        public Pegasus p;
+        public PlayerControllerB me;
+
         internal string SpotHeight() => Near(spot.position.y - floor, 1f, 0.02f, "height");
 
         internal string BenchTop()
@@ -453,7 +462,7 @@ internal static partial class SelfTest
 
         internal string Known()
         {
-            if (!Stored(x.ShipId, x.ShipCoat, x.ShipName) || !Stored(x.OutId, x.OutCoat, x.OutName))
+            if (!Kept(x.ShipId, x.ShipCoat, x.ShipName) || !Kept(x.OutId, x.OutCoat, x.OutName))
                 return string.Join(", ", Store.All.Values.Select(d => $"{d.Id} {d.Name} {d.Coat}"));
             return null;
         }
@@ -499,7 +508,7 @@ internal static partial class SelfTest
             // Reloads from disk first, so this checks what was read back and not what was in
             // memory.
             Store.Load();
-            if (!Stored(x.ShipId, x.ShipCoat, x.ShipName) || !Stored(x.OutId, x.OutCoat, x.OutName) || Store.All.Count != 2 || !Store.All[x.OutId].Stays)
+            if (!Kept(x.ShipId, x.ShipCoat, x.ShipName) || !Kept(x.OutId, x.OutCoat, x.OutName) || Store.All.Count != 2 || !Store.All[x.OutId].Stays)
                 return string.Join(", ", Store.All.Values.Select(d => $"{d.Id} {d.Name} stays {d.Stays}"));
             return null;
         }

@@ -12,6 +12,8 @@ namespace PegasusMod;
 
 static partial class SelfTest
 {
+    // How far up from the bench's scrap spot scrap rests: on its top, 1 m up.
+    const float ScrapLift = 1f;
     static IEnumerator BenchPart()
     {
         var sor = StartOfRound.Instance; var me = sor.localPlayerController;
@@ -154,7 +156,7 @@ static partial class SelfTest
                 yield return Wait(1);
                 Net.Act("off", found.Id);
                 yield return Wait(1);
-                yield return Picture("27-pegasus-at-the-company", () => found.Pos,
+                yield return Picture("27-pegasus-at-the-company", () => found.Where,
                     found.Yaw + 60, 5.5f, 0.8f, false);
                 // Snapshot the save text first, so saving mid-visit must leave it exactly as it
                 // was.
@@ -235,7 +237,7 @@ static partial class SelfTest
         if (failed > 0) yield break;
 
         // Looked up by id each time, because a pegasus may have been replaced or despawned.
-        Pegasus Loose(int k) => OfId(ids[k]);
+        Pegasus Loose(int k) => new RoundChecks { ids = ids }.Get(k);
 
         // Names and coats are captured before leaving, for the comparison afterwards.
         var names = ids.Select(i => Store.Get(i).Name).ToArray();
@@ -251,7 +253,7 @@ static partial class SelfTest
         Net.SendInfo(ridden);
 
         yield return Wait(1);
-        Check("depart: the player is riding", () => ridden.PlayerWho == (int)me.playerClientId ? null : $"riding the wrong one, or none");
+        Check("depart: the player is riding", () => ridden.Rider == (int)me.playerClientId ? null : $"riding the wrong one, or none");
         sor.EndGameServerRpc((int)me.playerClientId);
 
         // A point 80 m from the ship, in the direction of the far pegasus.
@@ -293,8 +295,7 @@ static partial class SelfTest
         Check("depart: none are outdoors, and only the ship's two jars are left", () =>
             Pegasus.All.Count == 0 && Object.FindObjectsOfType<Jar>().Length == 2 ? null : $"{Pegasus.All.Count} outdoors, {Object.FindObjectsOfType<Jar>().Length} jars");
         Check("depart: the names and coats haven't changed", () =>
-            names.Select(n => OfId(ids[Array.IndexOf(names, n)])).Any(f => f == null || f.Mind.Name != n) ? "different ones now"
-                : coats.Select(c => OfId(ids[Array.IndexOf(coats, c)])).Any(f => f == null || f.Mind.Coat != c) ? "other coats" : null);
+            new RoundChecks { ids = ids, names = names, coats = coats }.CheckKept());
         Check("depart: the rider can move again, and isn't riding", () =>
             !me.disableMoveInput && me.playerBodyAnimator != null && !me.playerBodyAnimator.GetBool(Plugin.Riding)
                 && me.thisController != null && me.thisController.detectCollisions ? null : "it can't");

@@ -59,6 +59,7 @@ public class StormyWeather : MonoBehaviour
     public float strikeMetalObjectTimer, randomThunderTime, getObjectToTargetInterval;
     public bool hasShownStrikeWarning;
     public AudioSource targetedStrikeAudio, randomStrikeAudio;
+    public GameObject setStaticToObject; // what the static electricity (the warning) crackles round
 
     private void OnEnable()
     {
@@ -96,9 +97,17 @@ public class StormyWeather : MonoBehaviour
         {
             if (!targetingMetalObject.isInFactory) LightningStrike(targetingMetalObject.transform.position, true);
             targetingMetalObject = null;
+            setStaticToObject = null;
         }
-        else if (!hasShownStrikeWarning) hasShownStrikeWarning = true; // the static crackle on the target
+        else if (!hasShownStrikeWarning)
+        {
+            hasShownStrikeWarning = true;
+            SetStaticElectricityWarning(targetingMetalObject.NetworkObject, strikeMetalObjectTimer);
+        }
     }
+
+    // The warning: static electricity round the target until the strike.
+    public void SetStaticElectricityWarning(NetworkObject warningObject, float particleTime) => setStaticToObject = warningObject.gameObject;
 
     public void LightningStrikeRandom()
     {

@@ -223,6 +223,7 @@ public class RoundManager : NetworkBehaviour
 
     private void Awake() => Instance = this;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
     {
         currentLevel = newLevel;

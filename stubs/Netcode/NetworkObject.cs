@@ -40,6 +40,15 @@ namespace Unity.Netcode
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
 
+        // Stand-in: this copy plays another machine's instance of a spawned object, under its id
+        // (it takes the id's place in the table).
+        public void SpawnAsCopyOf(ulong networkObjectId)
+        {
+            id = networkObjectId;
+            NetworkManager.SpawnManager.SpawnedObjects[id] = this;
+            foreach (var b in Behaviours) b.OnNetworkSpawn();
+        }
+
         void Drop()
         {
             NetworkManager.SpawnManager.SpawnedObjects.Remove(id);
