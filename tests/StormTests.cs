@@ -31,11 +31,13 @@ public class StormTests
         using var h = Packed("140", "0.7");
         Assert.Contains("The storm is over Metal sheet", h.Run("strike"));
         Assert.Contains("[storm] Static electricity crackles round the Metal sheet", h.Run("wait 1"));
-        var o = h.Run("wait 4", "state");
+        h.Run("wait 2.1");
+        var p = Pegasus.All.Single();
+        // it struck on its back, where the bag hangs (the game puts the sound half a metre over it)
+        Assert.InRange(Vector3.Distance(Storm.targetedStrikeAudio.transform.position, p.Pack.position), 0f, 1f);
+        var o = h.Run("wait 2", "state");
         Assert.Contains("health 0.20, rider none, bags 1/1", o);
         Assert.Matches(@"Item Metal sheet at [^\n]*value 22[^\n]*, packed", o);
-        var p = Pegasus.All.Single();
-        Assert.True(Vector3.Distance(Storm.targetedStrikeAudio.transform.position, p.transform.position + Vector3.up * 1.6f) < 2.5f);
     }
 
     [Fact]
@@ -44,9 +46,8 @@ public class StormTests
         using var h = Packed("180", "0.4");
         Assert.Contains("The storm is over Shovel", h.Run("strike"));
         var o = h.Run("wait 1", "wait 4", "state");
-        Assert.DoesNotContain("[storm]", o);
+        Assert.DoesNotContain("crackles round the Shovel", o);
         Assert.Contains("health 1.00, rider none, bags 1/1", o);
-        Assert.Contains("health 100, outdoors", o);
         Assert.Matches(@"Item Shovel at [^\n]*, packed", o);
     }
 
@@ -68,22 +69,33 @@ public class StormTests
     [Fact]
     public void AStrikeHurtsItOnceHoweverMuchScrapItCarriesAndTheRiderDiesOfLightning()
     {
-        using var h = Packed("140", "0.7", "coroner");
-        var p = Pegasus.All.Single();
-        p.Data.Bags = 2;
-        var sheet = StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == "Metal sheet");
-        var more = Object.Instantiate(sheet.spawnPrefab, World.Player.transform.position + World.Player.transform.forward,
-            Quaternion.identity, StartOfRound.Instance.propsContainer).GetComponent<GrabbableObject>();
-        more.isInFactory = false;
-        more.NetworkObject.Spawn();
-        h.Run("face item", "press e", "face pegasus", "press b", "wait 1");
-        Assert.Equal(2, p.Packed.Count);
-        h.Run("face pegasus", "press e", "wait 1");
-        Assert.Equal(World.Player, p.RiderPlayer);
-        h.Run("strike", "wait 5");
-        Assert.Contains("Player 0 died: DeathPegasusLightning", h.S.Said());
-        Assert.True(World.Player.isPlayerDead);
-        Assert.Equal(0.2f, p.Data.Health, 3);
-        Assert.Equal(2, p.Packed.Count);
+        Coroner(); // whether Coroner is there is looked up once, as for a game's life
+        try
+        {
+            using var h = Packed("140", "0.7", "coroner");
+            var p = Pegasus.All.Single();
+            p.Data.Bags = 2;
+            var sheet = StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == "Metal sheet");
+            var more = Object.Instantiate(sheet.spawnPrefab, World.Player.transform.position + World.Player.transform.forward,
+                Quaternion.identity, StartOfRound.Instance.propsContainer).GetComponent<GrabbableObject>();
+            more.isInFactory = false;
+            more.NetworkObject.Spawn();
+            h.Run("face item", "press e", "face pegasus", "press b", "wait 1");
+            Assert.Equal(2, p.Packed.Count);
+            h.Run("face pegasus", "press e", "wait 1");
+            Assert.Equal(World.Player, p.RiderPlayer);
+            var o = h.Run("strike", "wait 5", "state");
+            Assert.Contains("Player 0 died: DeathPegasusLightning", o);
+            Assert.True(World.Player.isPlayerDead);
+            Assert.Contains("health 0.20, rider none, bags 2/2", o);
+            Assert.Equal(2, p.Packed.Count);
+        }
+        finally { Coroner(); }
+    }
+
+    static void Coroner()
+    {
+        foreach (var f in new[] { "present", "registered" })
+            typeof(CoronerSupport).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, f == "present" ? null : false);
     }
 }

@@ -20,6 +20,8 @@ namespace LethalConfig
             public bool RequiresRestart;
         }
         public static readonly List<Given> Items = new();
+        // Stand-in: the settings a mod said not to generate an entry for.
+        public static readonly List<ConfigEntryBase> Skipped = new();
         public static string ModDescription;
         internal static ManualLogSource Log;
 
@@ -27,6 +29,7 @@ namespace LethalConfig
         {
             Log = Logger;
             Items.Clear();
+            Skipped.Clear();
             ModDescription = null;
         }
     }
@@ -53,7 +56,7 @@ namespace LethalConfig
                 + $"{(g.RequiresRestart ? " (requires restart)" : "")}: {g.Description}");
         }
 
-        public static void SkipAutoGenFor(ConfigEntryBase configEntry) { }
+        public static void SkipAutoGenFor(ConfigEntryBase configEntry) => LethalConfigPlugin.Skipped.Add(configEntry);
     }
 }
 
