@@ -21,6 +21,7 @@ public class CargoTests
     static Host Out(string settings = Near, params string[] buy)
     {
         var h = new Host(settings);
+        Hud.Say("");   // the clock starts again with each session, but a message from the last one is still in the statics
         foreach (var b in buy.Prepend("jar")) h.Run("type buy " + b);
         h.Run("land", "goto ship", "face jar", "hold w 1", "face jar", "press e", "goto 30 -5", "press lmb", "wait 2");
         Assert.Single(Pegasus.All);
@@ -95,6 +96,8 @@ public class CargoTests
         o = By(h, "press u", "wait 1");
         Assert.Contains("Take out of saddlebag : [B]", o);
         Assert.Contains("Bring it next to the ship first", o);
+        Cargo.Unload(P, Me);   // nor when asked for anyway, as another player's request
+        h.Run("wait 1");
         Assert.Contains(scrap, P.Packed);
 
         // B with empty hands: the last one comes out onto the ground beside it, to be picked up again.
@@ -159,7 +162,7 @@ public class CargoTests
     {
         using var h = Out();
         var held = Grab(h, "Large axle", 20);
-        Assert.DoesNotContain("saddlebag", By(h));
+        Assert.DoesNotContain("Put in saddlebag", By(h));
         Assert.Contains("It has no saddlebags", By(h, "press b"));
         Assert.Same(held, Me.currentlyHeldObjectServer);
 

@@ -147,13 +147,16 @@ public class SaveTests
     }
 
     // At the Company each staying pegasus is let out once a visit, and not at all if it is already there (here in a
-    // jar). Being fired keeps them when the other mod keeps scrap (read from its config each time), and not otherwise.
+    // jar); leaving, it isn't put away. Being fired keeps them when the other mod keeps scrap (read from its config
+    // each time), and not otherwise.
     [Fact]
     public void AtTheCompanyEachComesBackOnceUnlessAlreadyThereAndFiringKeepsThemOnlyWithKeepScrap()
     {
-        using var h = new Host(Full, "--with", "companymod");
-        h.Run("type buy jar", "wait 2");
-        var inJar = Store.Get(Jars.Single().Peg);
+        using var h = new Host(Full + "PutAwayWhenLeaving = true\n", "--with", "companymod");
+        h.Run("type buy jar", "type buy jar", "wait 2");
+        var (full, empty) = (Jars[0], Jars[1]);
+        empty.Set(-1, null);
+        var inJar = Store.Get(full.Peg);
         inJar.Stays = true;
         var left = Store.New();
         left.Stays = true; left.X = 20f; left.Z = 10f;
@@ -167,6 +170,7 @@ public class SaveTests
         Assert.Single(Out);
 
         h.Run("leave");
+        Assert.Equal(-1, empty.Peg);
         Assert.True(Chainloader.PluginInfos["solnebex.companyrnd"].Instance.Config.TryGetEntry("Getting fired", "KeepScrap", out ConfigEntry<bool> keep));
         keep.Value = true;
         h.Run("fired");
