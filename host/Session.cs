@@ -121,7 +121,7 @@ public sealed class Session : IDisposable
                 o.AppendLine($"You are at {Me.transform.position}");
                 break;
             case "face":
-                var at = Nearest(w[1]) ?? throw new ArgumentException("there is no " + w[1]);
+                var at = Nearest(w[1], w.Length > 2 ? rest[(w[1].Length + 1)..] : "") ?? throw new ArgumentException("there is no " + rest);
                 var d = at - Me.gameplayCamera.transform.position;
                 Look(Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg,
                     -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg);
@@ -174,14 +174,15 @@ public sealed class Session : IDisposable
     }
 
     // The middle of the nearest such thing.
-    static Vector3? Nearest(string what)
+    static Vector3? Nearest(string what, string name)
     {
         var me = Me.transform.position;
         IEnumerable<Component> all = what switch
         {
             "pegasus" => Pegasus.All.Where(p => p != null),
             "jar" => Object.FindObjectsOfType<Jar>().Where(j => !j.isHeld),
-            "item" => Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld && g.grabbable && g.GetComponent<Renderer>() is var r && (r == null || r.enabled) && g is not Jar),
+            "item" => Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld && g.grabbable && g.GetComponent<Renderer>() is var r && (r == null || r.enabled) && g is not Jar
+                && g.itemProperties.itemName.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0),
             "net" => Haynet.Net_ != null ? new[] { Haynet.Net_.transform } : new Component[0],
             _ => throw new ArgumentException("face pegasus, jar, item or net"),
         };
