@@ -14,7 +14,7 @@ namespace CompanyMod
     [BepInPlugin(Guid, "Company building mod", "1.0.0")]
     public class CompanyModPlugin : BaseUnityPlugin
     {
-        const string Guid = "solnebex.companyrnd", Key = "CompanyRnD_LeftAtCompany";
+        const string Guid = "solnebex.companyrnd", Key = "CompanyMod_LeftAtCompany";
         static ConfigEntry<bool> keepScrap;
         static bool patched;
 
