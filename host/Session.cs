@@ -48,6 +48,8 @@ public sealed class Session : IDisposable
         BepInEx.Logging.Logger.Quiet = true;
         BepInEx.Logging.Logger.Written += Heard;
         Chainloader.Load(plugins);
+        // A coat is painted on another thread: the frames take real time until it is on.
+        Frames.Pace = () => Model.Looks.Values.Any(l => !l.Ready && l.Users > 0);
         World.Build(Seed);
     }
 
@@ -269,6 +271,7 @@ public sealed class Session : IDisposable
         BepInEx.Logging.Logger.Written -= Heard;
         new Harmony(PegasusMod.Plugin.Guid).UnpatchAll(PegasusMod.Plugin.Guid);
         Frames.Reset();
+        Frames.Pace = null;
         Chainloader.Reset();
     }
 }

@@ -36,10 +36,9 @@ public class CoatTests
         // Every part of the body is somewhere on the map the coat is painted from.
         foreach (Region r in Enum.GetValues(typeof(Region))) Assert.Contains(r, Map.Part);
 
-        // It is painted on another thread; the frames put it on once it's done. Each frame here
-        // takes a few real milliseconds, as a game's does, so the day doesn't run out meanwhile.
+        // It is painted on another thread; the frames put it on within a few of them once it's done.
         var clock = Stopwatch.StartNew();
-        while (tiny.Look.Texture == null && clock.Elapsed.TotalSeconds < 60) { System.Threading.Thread.Sleep(4); Frames.Step(); }
+        while (tiny.Look.Texture == null && clock.Elapsed.TotalSeconds < 60) Frames.Step();
         var painted = new Coat(coat).Paint(Map);
         Wears(tiny, painted, coat);
         var named = $"({new Coat(coat).Describe()}, painted)";

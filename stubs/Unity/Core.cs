@@ -535,7 +535,10 @@ public static class Frames
 {
     public const float Dt = 1f / 60f;
     public static int Count;
-    public static void Step() => Engine.Frame();
+    // While Pace says so, each frame takes a few real milliseconds, as a game's does, so work the game
+    // does on other threads arrives within a few frames instead of thousands.
+    public static Func<bool> Pace;
+    public static void Step() { if (Pace != null && Pace()) System.Threading.Thread.Sleep(4); Engine.Frame(); }
     public static void Run(float seconds) { for (int i = (int)Math.Ceiling(seconds / Dt - 1e-3); i > 0; i--) Step(); }
     public static void Reset() => Engine.Reset();
 }
