@@ -21,7 +21,6 @@ public class CargoTests
     static Host Out(string settings = Near, params string[] buy)
     {
         var h = new Host(settings);
-        Hud.Say("");   // the clock starts again with each session, but a message from the last one is still in the statics
         foreach (var b in buy.Prepend("jar")) h.Run("type buy " + b);
         h.Run("land", "goto ship", "face jar", "hold w 1", "face jar", "press e", "goto 30 -5", "press lmb", "wait 2");
         Assert.Single(Pegasus.All);

@@ -8,10 +8,8 @@ using Xunit;
 
 // Another player's machine: what the host sends is handed to the mod's handlers as client 1, whose
 // copies of the pegasus and the jar stand in the spawn table under the host's ids.
-public class ClientTests : System.IDisposable
+public class ClientTests
 {
-    public void Dispose() => ModsTests.Fresh();
-
     const string Settings = "[Wild pegasi]\nChanceOnSafestMoons = 100\nChanceOnRiskiestMoons = 100\n";
 
     static NetworkManager NM => NetworkManager.Singleton;
@@ -118,7 +116,6 @@ public class ClientTests : System.IDisposable
     [Fact]
     public void AFriendThrownOffFallsOnTheirMachineAndOnlyTheRiderOrHostMovesIt()
     {
-        ModsTests.Fresh();
         using var h = new Host(Settings + "TameChance = 0\n", "--seed", "1", "--with", "coroner");
         host = World.Player;
         friend = World.Join(1);

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using LethalConfig;
@@ -9,28 +8,8 @@ using UnityEngine.InputSystem;
 using Xunit;
 
 // The optional mods: Coroner's causes of death and LethalConfig's menu, and neither without them.
-public class ModsTests : System.IDisposable
+public class ModsTests
 {
-    public ModsTests() => Fresh();
-    public void Dispose() => Fresh();
-
-    // The game loads the mod once a process; each test loads it again, so what it keeps is cleared.
-    internal static void Fresh()
-    {
-        void Set(System.Type t, string f, object v) => t.GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, v);
-        Set(typeof(CoronerSupport), "present", null);
-        Set(typeof(CoronerSupport), "registered", false);
-        Set(typeof(CoronerSupport), "leftAt", -100f);
-        Set(typeof(CoronerSupport), "struckAt", -100f);
-        Set(typeof(LethalConfigSupport), "described", false);
-        ((System.Collections.Generic.HashSet<ConfigDefinition>)typeof(LethalConfigSupport).GetField("shown", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-        LethalConfigPlugin.Items.Clear();
-        LethalConfigPlugin.Skipped.Clear();
-        LethalConfigPlugin.ModDescription = null;
-        Coroner.API.Registered.Clear();
-        Coroner.API.Causes.Clear();
-    }
-
     const string Wild = "[Wild pegasi]\nChanceOnSafestMoons = 100\nChanceOnRiskiestMoons = 100\nTameChance = 0\n";
 
     [Fact]

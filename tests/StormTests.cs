@@ -69,33 +69,22 @@ public class StormTests
     [Fact]
     public void AStrikeHurtsItOnceHoweverMuchScrapItCarriesAndTheRiderDiesOfLightning()
     {
-        Coroner(); // whether Coroner is there is looked up once, as for a game's life
-        try
-        {
-            using var h = Packed("140", "0.7", "coroner");
-            var p = Pegasus.All.Single();
-            p.Data.Bags = 2;
-            var sheet = StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == "Metal sheet");
-            var more = Object.Instantiate(sheet.spawnPrefab, World.Player.transform.position + World.Player.transform.forward,
-                Quaternion.identity, StartOfRound.Instance.propsContainer).GetComponent<GrabbableObject>();
-            more.isInFactory = false;
-            more.NetworkObject.Spawn();
-            h.Run("face item", "press e", "face pegasus", "press b", "wait 1");
-            Assert.Equal(2, p.Packed.Count);
-            h.Run("face pegasus", "press e", "wait 1");
-            Assert.Equal(World.Player, p.RiderPlayer);
-            var o = h.Run("strike", "wait 5", "state");
-            Assert.Contains("Player 0 died: DeathPegasusLightning", o);
-            Assert.True(World.Player.isPlayerDead);
-            Assert.Contains("health 0.20, rider none, bags 2/2", o);
-            Assert.Equal(2, p.Packed.Count);
-        }
-        finally { Coroner(); }
-    }
-
-    static void Coroner()
-    {
-        foreach (var f in new[] { "present", "registered" })
-            typeof(CoronerSupport).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, f == "present" ? null : false);
+        using var h = Packed("140", "0.7", "coroner");
+        var p = Pegasus.All.Single();
+        p.Data.Bags = 2;
+        var sheet = StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == "Metal sheet");
+        var more = Object.Instantiate(sheet.spawnPrefab, World.Player.transform.position + World.Player.transform.forward,
+            Quaternion.identity, StartOfRound.Instance.propsContainer).GetComponent<GrabbableObject>();
+        more.isInFactory = false;
+        more.NetworkObject.Spawn();
+        h.Run("face item", "press e", "face pegasus", "press b", "wait 1");
+        Assert.Equal(2, p.Packed.Count);
+        h.Run("face pegasus", "press e", "wait 1");
+        Assert.Equal(World.Player, p.RiderPlayer);
+        var o = h.Run("strike", "wait 5", "state");
+        Assert.Contains("Player 0 died: DeathPegasusLightning", o);
+        Assert.True(World.Player.isPlayerDead);
+        Assert.Contains("health 0.20, rider none, bags 2/2", o);
+        Assert.Equal(2, p.Packed.Count);
     }
 }
