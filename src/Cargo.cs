@@ -62,10 +62,7 @@ internal static class Cargo
         if (me == null || kb == null || Pegasus.All.Count == 0 || me.isPlayerDead || Riding.Busy(me)) return;
         var unload = kb[Plugin.C.UnloadKey.Value].wasPressedThisFrame;
         if (!unload && !kb[Plugin.C.BagKey.Value].wasPressedThisFrame) return;
-        var p = Pegasus.RiddenBy(me) ?? Pegasus.All
-            .Where(x => x != null && x.Known && !x.Dead && x.Data != null
-                && Vector3.Distance(x.transform.position, me.transform.position) < Goods.Reach)
-            .OrderBy(x => Vector3.Distance(x.transform.position, me.transform.position)).FirstOrDefault();
+        var p = Goods.Nearest(me);
         if (p != null) Use(me, p, unload);
     }
 

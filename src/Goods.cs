@@ -130,7 +130,7 @@ internal abstract class Goods : GrabbableObject
 
     // the pegasus this is for : the one you're riding, or else the one
     // that's here. only called where a use of the thing would land on one
-    protected static Pegasus Nearest(PlayerControllerB p)
+    internal static Pegasus Nearest(PlayerControllerB p)
     {
         // The ridden pegasus wins at any distance. Otherwise this picks the closest known, living
         // one with data within Reach, or null if there is none.
