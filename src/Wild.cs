@@ -110,10 +110,10 @@ internal static class Wild
 
     internal static float Above(Pegasus p) => p.Where.y - Under(p.Where, p.BreakFrom);
 
-    // Low enough to jump off: under half its climb and 10 m, and not bucking at the top.
+    // Low enough to jump off: still on the ground, or under half its climb and 10 m, and not bucking at the top.
     internal static bool CanBail(Pegasus p) =>
         p != null && p.Break != Breaking.None && p.BuckAgain <= 0f &&
-        p.Where.y - p.BreakFrom < Mathf.Min(10f, p.BreakTop * 0.5f);
+        (!p.Air || p.Where.y - p.BreakFrom < Mathf.Min(10f, p.BreakTop * 0.5f));
 
     // On the rider's machine: buck on the ground, climb to BreakTop, buck again, then ask the host to throw.
     internal static void Steer(Pegasus p, float dt)
