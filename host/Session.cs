@@ -145,7 +145,10 @@ public sealed class Session : IDisposable
                 Screen(o);
                 break;
             case "hurt":
-                Me.DamagePlayer(int.Parse(w[1], Inv));
+                var hit = int.Parse(w[1], Inv);
+                // "crew": another player hits them, through the game's call for a hit from another client.
+                if (w.Length > 2 && w[2] == "crew") Me.DamagePlayerFromOtherClientClientRpc(hit, Vector3.zero, 1, Me.health - hit);
+                else Me.DamagePlayer(hit);
                 Frames.Step();
                 o.AppendLine($"Health {Me.health}{(Me.isPlayerDead ? ", dead" : "")}");
                 break;

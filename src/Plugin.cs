@@ -1,3 +1,4 @@
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -36,10 +37,14 @@ public class Plugin : BaseUnityPlugin
     Log = Logger;
     C = new Cfg(Config);
 
+    // The store prices are read once, when the items are registered; every other setting is read
+    // while playing, so only the prices need a restart.
+    var prices = new[] { C.JarPrice.Definition, C.BagPrice.Definition, C.CarrotPrice.Definition };
     LethalConfigSupport.TryRegister(
       Config,
       "A rideable pegasus kept in a jar. Prices need a restart.",
-      Logger
+      Logger,
+      Config.Select(kv => kv.Key).Except(prices).Select(d => d.Section + "/" + d.Key).ToArray()
     );
     CoronerSupport.Setup();
     Model.Load();

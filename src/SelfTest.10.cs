@@ -12,7 +12,7 @@ namespace PegasusMod
         {
             yield return PutJar(p, jar, spot);
             Stand(p, spot);
-            Check("made-up: the test spot is safe to start with", () => Hazard.Body(p.transform.position, 0f) ? "it's in a hazard" : null);
+            Check("made-up: the test spot is safe to start with", () => new WaterChecks { spot = spot }.SpotSafe());
 
             // Both boxes are 30 m wide, so the pool spans x +7 to +37 from the spot and the pit x
             // −39 to −9, leaving the spot itself 7 m and 9 m clear of them.
@@ -44,8 +44,7 @@ namespace PegasusMod
 
             // Water somewhere it already is: it should get itself out of it.
             pool = Pool(p.transform.position, new Vector3(16f, 3f, 16f));
-            // Remember the water reading at the start, so the check can demand at least 2.6 m of
-            // real flat movement away from it.
+            // Remember whether it started in the water, so the check can tell that it came out.
             var wet = Hazard.Body(p.transform.position, 0f);
             float started = Time.time;
             yield return Until(() => !Hazard.Body(p.transform.position, 0f), 15f);

@@ -172,7 +172,7 @@ namespace PegasusMod
 			Check("with nothing carried, its top speed is a player's running speed", () => Mathf.Approximately(Riding.TopSpeed(me, 0f), run) ? null : "top speed " + Riding.TopSpeed(me, 0f).ToString("0.00"));
 			// At 105 lb it must be exactly 0.8 × run. At 200 lb it must be within 2% of run from
 			// 0.68 × run.
-			Check("at 105 lb it's 80%, and at 200 lb it's about 68%", () => Mathf.Approximately(Riding.TopSpeed(me, 105f), 0.8f * run) && Mathf.Abs(Riding.TopSpeed(me, 200f) - 0.68f * run) < 0.02f * run ? null : Riding.TopSpeed(me, 105f).ToString("0.00") + " and " + Riding.TopSpeed(me, 200f).ToString("0.00"));
+			Check("at 105 lb it's 80%, and at 200 lb it's about 68%", () => Mathf.Approximately(Riding.TopSpeed(me, 1f), 0.8f * run) && Mathf.Abs(Riding.TopSpeed(me, 200f / 105f) - 0.68f * run) < 0.02f * run ? null : Riding.TopSpeed(me, 1f).ToString("0.00") + " and " + Riding.TopSpeed(me, 200f / 105f).ToString("0.00"));
 
 			// first gallop: from a standstill it builds up speed gradually
 			keys.Move = Vector2.up;

@@ -227,14 +227,10 @@ public class CareTests
         using var h = new Host(Full, "--seed", "2");
         h.Run("type buy jar", "land", "face jar", "hold w 1", "face jar", "press e", "goto 0 20", "press lmb", "face pegasus", "press e");
         var p = Tame;
-        var me = World.Player;
-        me.DamagePlayerFromOtherClientClientRpc(10, Vector3.zero, 1, 90);
-        Frames.Step();
-        Assert.Equal(90, me.health);
+        Assert.Contains("Health 90", h.Run("hurt 10 crew"));
         Assert.Equal(1f, p.Data.Health);
         Plugin.C.CrewCanHurt.Value = true;
-        me.DamagePlayerFromOtherClientClientRpc(10, Vector3.zero, 1, 80);
-        Frames.Step();
+        h.Run("hurt 10 crew");
         Assert.Equal(0.9f, p.Data.Health, 3);
         Plugin.C.CrewCanHurt.Value = false;
         // Hurt to nothing on the ground, it dies at once; a dead one takes no more.

@@ -64,7 +64,7 @@ public class ModsTests
     }
 
     [Fact]
-    public void LethalConfigGetsOneItemForEverySettingNeedingARestart()
+    public void LethalConfigGetsOneItemForEverySettingAndOnlyThePricesNeedARestart()
     {
         using var h = new Host("", "--with", "lethalconfig");
         var said = h.S.Said();
@@ -80,8 +80,9 @@ public class ModsTests
                 AcceptableValueRange<float> r => ("FloatSlider", $"{r.MinValue} to {r.MaxValue}"),
                 _ => (e.SettingType == typeof(bool) ? "BoolCheckBox" : e.SettingType == typeof(Key) ? "EnumDropDown" : "TextInputField", null),
             };
-            Assert.Equal((kind, range, true), (i.Kind, i.Range, i.RequiresRestart));
-            Assert.Contains($"{kind} {e.Definition.Section}/{e.Definition.Key}{(range != null ? " [" + range + "]" : "")} (requires restart)", said);
+            var restart = e == Plugin.C.JarPrice || e == Plugin.C.BagPrice || e == Plugin.C.CarrotPrice;
+            Assert.Equal((kind, range, restart), (i.Kind, i.Range, i.RequiresRestart));
+            Assert.Contains($"{kind} {e.Definition.Section}/{e.Definition.Key}{(range != null ? " [" + range + "]" : "")}{(restart ? " (requires restart)" : "")}: ", said);
             Assert.Single(LethalConfigPlugin.Skipped, s => s == e);
         }
         Assert.Equal("TextInputField", LethalConfigPlugin.Items.Single(i => i.Key == "MoonChances").Kind);
