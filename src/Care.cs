@@ -241,29 +241,37 @@ namespace PegasusMod
         [HarmonyPatch(typeof(StormyWeather))]
         internal static class StormPatches
         {
+            // Each frame, before the storm looks at its target.
             [HarmonyPrefix]
             [HarmonyPatch("Update")]
             static void Aim(StormyWeather __instance)
             {
                 var g = __instance.targetingMetalObject;
+                // A metal tool in a pegasus's bags is never the target; scrap there can be.
                 if (g != null && !g.itemProperties.isScrap && Pegasus.All.Any(p => p != null && p.Packed.Contains(g)))
+                {
                     __instance.targetingMetalObject = null;
+                }
             }
 
+            // Before a strike: which living pegasus, if any, carries the scrap it is aimed at.
             [HarmonyPrefix]
             [HarmonyPatch("LightningStrike")]
             static void Strike(Vector3 strikePosition, bool useTargetedObject, out (Pegasus, Vector3) __state)
             {
                 // Every machine strikes at the same point, so the scrap aimed at is found by where it is.
+                System.Func<GrabbableObject, bool> aimedAt = g => g != null
+                    && g.itemProperties.isScrap && Vector3.Distance(g.transform.position, strikePosition) < 1f;
+                // A random strike is aimed at nothing.
                 Pegasus p = useTargetedObject
-                    ? Pegasus.All.FirstOrDefault(x => x != null && !x.Dead && x.Packed.Any(g => g != null
-                        && g.itemProperties.isScrap && Vector3.Distance(g.transform.position, strikePosition) < 1f))
+                    ? Pegasus.All.FirstOrDefault(x => x != null && !x.Dead && x.Packed.Any(aimedAt))
                     : null;
                 // Recorded before the game's blast, which may kill someone beside it.
                 if (p != null) CoronerSupport.Struck(strikePosition);
                 __state = (p, strikePosition);
             }
 
+            // After a strike: the pegasus found before is hurt if the strike landed on it.
             [HarmonyPostfix]
             [HarmonyPatch("LightningStrike")]
             static void Struck(StormyWeather __instance, (Pegasus, Vector3) __state)
@@ -271,8 +279,11 @@ namespace PegasusMod
                 // The game puts the strike's sound half a metre over where it landed; anything over
                 // its back takes the strike instead, and then it is safe.
                 var at = __instance.targetedStrikeAudio.transform.position - Vector3.up * 0.5f;
+                // Health changes only on the host, which sends it on.
                 if (__state.Item1 != null && Net.IsHost && Vector3.Distance(at, __state.Item2) < 1f)
+                {
                     Hurt(__state.Item1, Plugin.C.LightningDamage.Value / 100f);
+                }
             }
         }
     }

@@ -2,9 +2,10 @@ using GameNetcodeStuff;
 
 namespace PegasusMod;
 
-// The kidnapper fox: whether it has its tongue round a player and is dragging them off.
+// The kidnapper fox, which can drag a rider off its pegasus.
 internal static class Fox
 {
+    // Whether any kidnapper fox has its tongue round this player and is dragging them off.
     internal static bool Has(PlayerControllerB p)
     {
         foreach (var f in UnityEngine.Object.FindObjectsOfType<BushWolfEnemy>())

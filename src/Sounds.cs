@@ -7,14 +7,20 @@ namespace PegasusMod;
 // The pegasus's sounds, made in code the same way every time, and played at the Volume setting.
 internal static class Sounds
 {
+    // The sounds by name; a name's place in this list is how Make tells them apart.
     internal static readonly string[] Names = { "flap", "hoof", "munch", "neigh", "snort" };
+    // How many sounds have played, on every speaker together.
     internal static int Played;
 
+    // Samples a second.
     const int Rate = 22050;
+    // Each sound is made the first time it plays, and kept.
     static readonly Dictionary<string, AudioClip> clips = new();
     // Its own generator for the pitch, so playing a sound never moves the game's random numbers.
     static readonly System.Random pitch = new(7);
 
+    // The object's audio source (added if it has none), set up as a sound in the world that fades
+    // to nothing at 30 m.
     internal static AudioSource Speaker(GameObject on)
     {
         var s = on.GetComponent<AudioSource>();
@@ -26,10 +32,13 @@ internal static class Sounds
         return s;
     }
 
+    // Plays a sound at this volume times the Volume setting, at a random pitch within spread of 1.
     internal static void Play(AudioSource s, string name, float volume, float spread)
     {
         float v = Plugin.C.Volume.Value;
+        // With no speaker, or the Volume setting at 0, nothing is played, made or counted.
         if (s == null || v <= 0f) return;
+        // A sound not played before is made now.
         if (!clips.TryGetValue(name, out var clip))
         {
             var d = Make(name);
@@ -46,13 +55,17 @@ internal static class Sounds
     internal static float[] Make(string name)
     {
         int which = Array.IndexOf(Names, name);
+        // Each sound's noise has a seed of its own, so it comes out the same every time.
         var rnd = new System.Random(which * 977 + 13);
+        // Its length in seconds, in the order of Names.
         double len = new[] { .3, .14, .42, .95, .34 }[which];
         int n = (int)(len * Rate);
         var d = new float[n];
+        // Two smoothed copies of the noise, the phase of the tone, and the loudest sample so far.
         double lp = 0, lp2 = 0, ph = 0, peak = 0;
         for (int i = 0; i < n; i++)
         {
+            // t is the time in seconds, k how far through the sound from 0 to 1.
             double t = (double)i / Rate, k = (double)i / n, noise = rnd.NextDouble() * 2 - 1, v;
             switch (which)
             {
@@ -83,6 +96,7 @@ internal static class Sounds
             d[i] = (float)v;
             peak = Math.Max(peak, Math.Abs(v));
         }
+        // Scaled so the loudest sample is 0.8.
         float gain = (float)(.8 / peak);
         for (int i = 0; i < n; i++) d[i] *= gain;
         return d;
