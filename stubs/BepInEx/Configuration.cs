@@ -18,8 +18,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -123,18 +121,15 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
         public static ConfigDescription Empty { get; } = new("");
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -144,7 +139,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue; MaxValue = maxValue;
@@ -159,11 +154,6 @@ namespace BepInEx.Configuration
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public virtual T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
         public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));

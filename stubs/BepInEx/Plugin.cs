@@ -12,14 +12,12 @@ namespace BepInEx
 {
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(meta.GUID, out var i) ? i : new PluginInfo { Metadata = meta, Instance = this };
             Logger = Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }

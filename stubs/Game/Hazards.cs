@@ -22,7 +22,6 @@ public class QuicksandTrigger : MonoBehaviour
             holding = inside;
             p.isMovementHindered += inside ? 1 : -1;
             p.hinderedMultiplier = inside ? movementHinderance : 1f;
-            p.isSinking = inside && !isWater;
             if (!inside) p.sinkingValue = 0f;
         }
         if (!inside || isWater) return;
@@ -154,11 +153,7 @@ public class Landmine : NetworkBehaviour
     }
 }
 
-public class EnemyAI : NetworkBehaviour
-{
-    public bool isEnemyDead, isOutside = true;
-    public PlayerControllerB targetPlayer;
-}
+public class EnemyAI : NetworkBehaviour { }
 
 // The kidnapper fox: while dragging, its tongue pulls the player towards it.
 public class BushWolfEnemy : EnemyAI

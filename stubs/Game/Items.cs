@@ -6,11 +6,11 @@ using UnityEngine;
 public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
-    public bool grabbable = true, grabbableToEnemies = true, isHeld, isHeldByEnemy, isPocketed, deactivated, heldByPlayerOnServer, isBeingUsed, hasBeenHeld;
+    public bool grabbable = true, grabbableToEnemies = true, isHeld, isHeldByEnemy, isPocketed, deactivated;
     public bool reachedFloorTarget, hasHitGround, isInFactory = true, isInElevator, isInShipRoom, scrapPersistedThroughRounds;
     public PlayerControllerB playerHeldBy;
     public Transform parentObject;
-    public Vector3 targetFloorPosition, startFallingPosition, originalScale;
+    public Vector3 targetFloorPosition, startFallingPosition;
     public int floorYRot = -1, scrapValue;
     public float fallTime;
     public MeshRenderer mainObjectRenderer;
@@ -19,7 +19,6 @@ public class GrabbableObject : NetworkBehaviour
 
     public virtual void Start()
     {
-        originalScale = transform.localScale;
         if (itemProperties.itemSpawnsOnGround)
         {
             startFallingPosition = transform.localPosition;
@@ -107,14 +106,12 @@ public class GrabbableObject : NetworkBehaviour
         scrapValue = setValueTo;
         var node = GetComponentInChildren<ScanNodeProperties>();
         if (node == null) return;
-        node.scrapValue = setValueTo;
         node.subText = $"Value: ${setValueTo}";
     }
 
     public void UseItemOnClient(bool buttonDown = true)
     {
         if (!IsOwner) return;
-        isBeingUsed = buttonDown;
         ItemActivate(true, buttonDown);
     }
 
@@ -123,9 +120,9 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
     public virtual void GrabItem() { }
     public virtual void OnHitGround() { }
-    public virtual void EquipItem() { EnableItemMeshes(true); isPocketed = false; hasBeenHeld = true; }
+    public virtual void EquipItem() { EnableItemMeshes(true); isPocketed = false; }
     public virtual void PocketItem() { isPocketed = true; EnableItemMeshes(false); }
-    public virtual void DiscardItem() { isBeingUsed = false; playerHeldBy = null; }
+    public virtual void DiscardItem() { playerHeldBy = null; }
 
     public virtual int GetItemDataToSave()
     {

@@ -28,10 +28,9 @@ namespace GameNetcodeStuff
         public float movementSpeed = 4.6f, jumpForce = 13f, carryWeight = 1f, grabDistance = 3f, cameraUp;
         public float fallValue, fallValueUncapped, sinkingValue, hinderedMultiplier = 1f;
         public Vector3 externalForces, externalForceAutoFade;
-        public CauseOfDeath causeOfDeath;
         public bool isPlayerControlled, isPlayerDead, isInsideFactory, isInHangarShipRoom, isInElevator, isHoldingObject, twoHanded;
         public bool isGrabbingObjectAnimation, isCrouching, isJumping, isTypingChat, inTerminalMenu, inSpecialInteractAnimation, inVehicleAnimation;
-        public bool isClimbingLadder, isPlayerSliding, isPlayerSitting, disableMoveInput, takingFallDamage, isSinking, criticallyInjured;
+        public bool isClimbingLadder, isPlayerSliding, isPlayerSitting, disableMoveInput, takingFallDamage, criticallyInjured;
         bool jumpHeld, crouchHeld, wasInShip, wasInRoom;
 
         static int Interactable => LayerMask.GetMask("Props", "Room", "InteractableObject");
@@ -189,7 +188,7 @@ namespace GameNetcodeStuff
             g.NetworkObject.ChangeOwnership(OwnerClientId);
             g.parentObject = localItemHolder;
             g.playerHeldBy = this;
-            g.isHeld = g.heldByPlayerOnServer = true;
+            g.isHeld = true;
             g.hasHitGround = false;
             g.EnablePhysics(false);
             g.GrabItem();
@@ -232,7 +231,6 @@ namespace GameNetcodeStuff
         {
             var s = StartOfRound.Instance;
             for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == dropObject) ItemSlots[i] = null;
-            dropObject.heldByPlayerOnServer = false;
             dropObject.parentObject = null;
             dropObject.transform.SetParent(droppedInElevator ? s.elevatorTransform : s.propsContainer, true);
             SetItemInElevator(droppedInShipRoom, droppedInElevator, dropObject);
@@ -304,9 +302,8 @@ namespace GameNetcodeStuff
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
-            this.causeOfDeath = causeOfDeath;
             DropAllHeldItems();
-            isCrouching = isSinking = false;
+            isCrouching = false;
             HUDManager.Instance?.UpdateHealthUI(0, false);
         }
     }

@@ -83,7 +83,7 @@ public class StartOfRound : NetworkBehaviour
     public void ChangeLevel(int levelID)
     {
         currentLevelID = levelID;
-        currentLevel = TimeOfDay.Instance.currentLevel = RoundManager.Instance.currentLevel = levels[levelID];
+        currentLevel = RoundManager.Instance.currentLevel = levels[levelID];
     }
 
     public void StartGameServerRpc()
@@ -94,7 +94,6 @@ public class StartOfRound : NetworkBehaviour
     public void StartGame()
     {
         inShipPhase = false;
-        GameNetworkManager.Instance.gameHasStarted = true;
         randomMapSeed = Random.Range(1, 100000000);
         RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
         TimeOfDay.Instance.StartDay(currentLevel);
@@ -277,9 +276,8 @@ public class RoundManager : NetworkBehaviour
 public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance { get; private set; }
-    public SelectableLevel currentLevel;
     public LevelWeatherType currentLevelWeather = LevelWeatherType.None;
-    public float globalTime = 100f, currentDayTime, normalizedTimeOfDay, totalTime, lengthOfHours = 100f, globalTimeSpeedMultiplier = 1f, timeUntilDeadline;
+    public float globalTime = 100f, currentDayTime, totalTime, lengthOfHours = 100f, globalTimeSpeedMultiplier = 1f, timeUntilDeadline;
     public int numberOfHours = 7, daysUntilDeadline, profitQuota = 130, quotaFulfilled;
     public bool currentDayTimeStarted;
     public QuotaSettings quotaVariables = new();
@@ -300,7 +298,6 @@ public class TimeOfDay : NetworkBehaviour
         float d = Time.deltaTime * globalTimeSpeedMultiplier;
         globalTime += d;
         currentDayTime = Mathf.Min(currentDayTime + d, totalTime);
-        normalizedTimeOfDay = currentDayTime / totalTime;
         if (currentDayTime >= totalTime && IsServer) s.ShipLeaveAutomatically(true);
     }
 
@@ -308,10 +305,8 @@ public class TimeOfDay : NetworkBehaviour
 
     internal void StartDay(SelectableLevel level)
     {
-        currentLevel = level;
         globalTimeSpeedMultiplier = level.DaySpeedMultiplier;
         currentDayTime = 100f;
-        normalizedTimeOfDay = currentDayTime / totalTime;
         currentDayTimeStarted = level.planetHasTime;
         currentLevelWeather = level.currentWeather;
         for (int i = 0; i < effects.Length; i++)
@@ -340,7 +335,7 @@ public class GameNetworkManager : MonoBehaviour
     public static GameNetworkManager Instance { get; private set; }
     public string currentSaveFileName = "LCSaveFile1";
     public HostSettings lobbyHostSettings;
-    public bool isHostingGame, gameHasStarted;
+    public bool isHostingGame;
     public PlayerControllerB localPlayerController;
     internal static readonly string[] ShipKeys = { "shipGrabbableItemIDs", "shipGrabbableItemPos", "shipScrapValues", "shipItemSaveData" };
 
@@ -351,7 +346,6 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (!NetworkManager.Singleton.StartHost()) return;
         isHostingGame = true;
-        gameHasStarted = false;
         World.Ship();
     }
 

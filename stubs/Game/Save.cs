@@ -29,9 +29,7 @@ public static class ES3
     public static T Load<T>(string key, string filePath, T defaultValue)
         => Read(filePath).TryGetValue(key, out var t) ? t.ToObject<T>(json) : defaultValue;
     public static bool KeyExists(string key, string filePath) => Read(filePath).ContainsKey(key);
-    public static bool FileExists(string filePath) => File.Exists(PathOf(filePath));
     public static void DeleteKey(string key, string filePath) { var o = Read(filePath); if (o.Remove(key)) Write(filePath, o); }
-    public static void DeleteFile(string filePath) => File.Delete(PathOf(filePath));
 
     // Vector3 is written as [x, y, z].
     sealed class V3 : JsonConverter<Vector3>

@@ -12,7 +12,7 @@ using UnityEngine.InputSystem;
 public class TerminalNode : ScriptableObject
 {
     public string displayText = "";
-    public bool clearPreviousText = true, overrideOptions, isConfirmationNode;
+    public bool clearPreviousText = true, overrideOptions;
     public int maxCharactersToType = 25, displayPlanetInfo = -1, buyItemIndex = -1, itemCost;
 }
 

@@ -6,12 +6,12 @@ using UnityEngine.InputSystem;
 
 public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped }
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Suffocation, Mauling, Abandoned, Electrocution, Burning }
 
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName, sceneName, riskLevel;
-    public int levelID, maxOutsideEnemyPowerCount = 8, maxDaytimeEnemyPowerCount = 20;
+    public int maxOutsideEnemyPowerCount = 8, maxDaytimeEnemyPowerCount = 20;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
     public bool planetHasTime = true, spawnEnemiesAndScrap = true;
     public float DaySpeedMultiplier = 1f;
@@ -20,7 +20,7 @@ public class SelectableLevel : ScriptableObject
 public class Item : ScriptableObject
 {
     public string itemName;
-    public int itemId, creditsWorth, minValue, maxValue;
+    public int creditsWorth, minValue, maxValue;
     public GameObject spawnPrefab;
     public float weight = 1f, verticalOffset;
     public bool isScrap, twoHanded, isConductiveMetal, canBeGrabbedBeforeGameStart, itemSpawnsOnGround = true, saveItemVariable, syncUseFunction, requiresBattery;
@@ -34,7 +34,7 @@ public class Item : ScriptableObject
     public Sprite itemIcon;
 }
 
-public class ItemGroup : ScriptableObject { public string itemSpawnTypeName; }
+public class ItemGroup : ScriptableObject { }
 
 public class AllItemsList : ScriptableObject { public List<Item> itemsList = new(); }
 
@@ -45,14 +45,13 @@ public class QuotaSettings { public int startingQuota = 130, startingCredits = 1
 [Serializable]
 public class WeatherEffect
 {
-    public string name;
     public GameObject effectObject, effectPermanentObject;
     public bool effectEnabled;
 }
 
 public class ScanNodeProperties : MonoBehaviour
 {
-    public int maxRange, minRange, nodeType, scrapValue;
+    public int maxRange, minRange, nodeType;
     public bool requiresLineOfSight = true;
     public string headerText, subText;
 }

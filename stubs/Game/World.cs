@@ -273,9 +273,9 @@ public static class World
         var outside = Spot("OutsideShipSpawn", ship, new Vector3(9.5f, 0f, -5.5f));
         var spawns = Enumerable.Range(0, 4).Select(i => Spot("PlayerSpawn", ship, new Vector3(-4.5f + 3f * i, 0.3f, -5.5f))).ToArray();
 
-        var day = Make<TimeOfDay>("TimeOfDay", systems, t =>
+        Make<TimeOfDay>("TimeOfDay", systems, t =>
         {
-            t.effects = Enum.GetNames(typeof(LevelWeatherType)).Skip(1).Select(n => new WeatherEffect { name = n }).ToArray();
+            t.effects = Enum.GetNames(typeof(LevelWeatherType)).Skip(1).Select(_ => new WeatherEffect()).ToArray();
             var storm = t.effects[(int)LevelWeatherType.Stormy];
             storm.effectObject = new GameObject("StormEffect");
             storm.effectObject.SetActive(false);
@@ -312,7 +312,7 @@ public static class World
             r.allItemsList.itemsList.AddRange(items);
         }, true);
         GameNetworkManager.Instance.localPlayerController = all[0];
-        RoundManager.Instance.currentLevel = day.currentLevel = s.currentLevel;
+        RoundManager.Instance.currentLevel = s.currentLevel;
         Make<Terminal>("Terminal", ship, t =>
         {
             t.transform.localPosition = new Vector3(-6.5f, 0.25f, -3f);
@@ -335,7 +335,7 @@ public static class World
         return list.Select((x, i) =>
         {
             var l = ScriptableObject.CreateInstance<SelectableLevel>();
-            (l.PlanetName, l.sceneName, l.riskLevel, l.levelID) = (x.Item1, x.Item2, x.Item3, i);
+            (l.PlanetName, l.sceneName, l.riskLevel) = (x.Item1, x.Item2, x.Item3);
             l.name = x.Item2;
             l.planetHasTime = l.spawnEnemiesAndScrap = x.Item2 != Company;
             return l;

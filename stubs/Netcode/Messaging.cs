@@ -55,8 +55,6 @@ namespace Unity.Netcode
             max = Math.Max(size, maxSize);
         }
 
-        public int Length => (int)buf.Length;
-        public int Capacity => max;
         public byte[] ToArray() => buf.ToArray();
         public void Dispose() { }
 
@@ -93,11 +91,6 @@ namespace Unity.Netcode
             pos = new[] { 0 };
         }
 
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), allocator, length, offset) { }
-
-        public int Length => data.Length;
-        public int Position => pos[0];
         public void Dispose() { }
 
         ReadOnlySpan<byte> Take(int n)

@@ -1,5 +1,4 @@
 // Stand-in for Unity Netcode's NetworkManager and spawn manager: this machine is the host (client 0) unless a test says otherwise.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -15,7 +14,6 @@ namespace Unity.Netcode
         // Setters are stand-in-only, so a test can act as a client.
         public bool IsServer { get; set; }
         public bool IsHost { get; set; }
-        public bool IsClient { get; set; }
         public ulong LocalClientId { get; set; }
         readonly List<ulong> clients = new();
         public IReadOnlyList<ulong> ConnectedClientsIds => clients;
@@ -33,7 +31,7 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            IsServer = IsHost = IsClient = true;
+            IsServer = IsHost = true;
             LocalClientId = ServerClientId;
             clients.Clear();
             clients.Add(ServerClientId);
@@ -50,7 +48,7 @@ namespace Unity.Netcode
         public void Shutdown(bool discardMessageQueue = false)
         {
             foreach (var o in SpawnManager.SpawnedObjects.Values.ToList()) if (o != null && o.IsSpawned) o.Despawn();
-            IsServer = IsHost = IsClient = false;
+            IsServer = IsHost = false;
             clients.Clear();
             SpawnManager = new();
             CustomMessagingManager = new CustomMessagingManager(this);
@@ -63,15 +61,5 @@ namespace Unity.Netcode
         internal ulong NextId = 1;
     }
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
-
-    public class RpcAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : RpcAttribute { public bool RequireOwnership = true; }
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : RpcAttribute { }
-    public struct ServerRpcReceiveParams { public ulong SenderClientId; }
-    public struct ServerRpcParams { public ServerRpcReceiveParams Receive; }
-    public struct ClientRpcSendParams { public IReadOnlyList<ulong> TargetClientIds; }
-    public struct ClientRpcParams { public ClientRpcSendParams Send; }
+    public enum NetworkDelivery { UnreliableSequenced, ReliableSequenced }
 }

@@ -10,7 +10,6 @@ namespace Unity.Netcode
         [NonSerialized] ulong id;
         public ulong NetworkObjectId => id;
         public ulong OwnerClientId { get; private set; }
-        public bool DestroyWithScene { get; set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         // Read from the table, so an Instantiate copy of a spawned object is not spawned.
         public bool IsSpawned => id != 0 && NetworkManager != null
@@ -26,7 +25,6 @@ namespace Unity.Netcode
             if (IsSpawned) throw new InvalidOperationException("Object is already spawned");
             id = nm.SpawnManager.NextId++;
             OwnerClientId = NetworkManager.ServerClientId;
-            DestroyWithScene = destroyWithScene;
             nm.SpawnManager.SpawnedObjects[id] = this;
             foreach (var b in Behaviours) b.OnNetworkSpawn();
         }
@@ -77,8 +75,6 @@ namespace Unity.Netcode
             }
         }
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner => NetworkObject is { } o && o.IsOwner;
         public bool IsSpawned => NetworkObject is { } o && o.IsSpawned;
         public ulong NetworkObjectId => NetworkObject is { } o ? o.NetworkObjectId : 0;
