@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+public enum AudioRolloffMode { Linear = 1 }
 
 public sealed class AudioClip : Object
 {
@@ -12,7 +12,6 @@ public sealed class AudioClip : Object
     public int samples { get; private set; }
     public int channels { get; private set; }
     public int frequency { get; private set; }
-    public float length => frequency > 0 ? samples / (float)frequency : 0f;
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
     {
         if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
@@ -24,33 +23,14 @@ public sealed class AudioClip : Object
         if (n <= 0) return false;
         Array.Copy(data, 0, this.data, o, n); return true;
     }
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        int o = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length - o);
-        if (n <= 0) return false;
-        Array.Copy(this.data, o, data, 0, n); return true;
-    }
 }
 
 public class AudioSource : Behaviour
 {
-    public AudioClip clip;
-    public float volume = 1f, pitch = 1f, spatialBlend, spread, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f, time;
-    public bool playOnAwake = true, loop, mute;
-    public int priority = 128;
+    public float volume = 1f, pitch = 1f, spatialBlend, maxDistance = 500f;
+    public bool playOnAwake = true;
     public AudioRolloffMode rolloffMode;
     public readonly List<(string Clip, float Volume, float Pitch)> Played = new();
-    double started = -1;
-    public bool isPlaying => started >= 0 && clip != null && isActiveAndEnabled && (loop || Time.time < started + clip.length / Math.Max(Math.Abs(pitch), 0.01f));
-    public void Play()
-    {
-        if (!isActiveAndEnabled) return;
-        started = Time.time;
-        Played.Add((clip?.name, volume, pitch));
-    }
-    public void Stop() => started = -1;
-    public void Pause() => started = -1;
-    public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
     public void PlayOneShot(AudioClip clip, float volumeScale)
     {
         if (clip == null || !isActiveAndEnabled) return;

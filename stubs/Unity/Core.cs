@@ -9,13 +9,12 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-public enum LogType { Error, Assert, Warning, Log, Exception }
-public enum Space { World, Self }
+public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+public enum LogType { Error, Warning, Log, Exception }
+public enum Space { Self }
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 
 public class Object
 {
@@ -25,7 +24,6 @@ public class Object
     string objName = "";
     public virtual string name { get => objName; set => objName = value; }
     public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => id;
     public override int GetHashCode() => id;
     public override bool Equals(object other) => (other is null || other is Object) && this == (Object)other;
     public override string ToString() => $"{name} ({GetType().FullName})";
@@ -38,10 +36,7 @@ public class Object
     public static void Destroy(Object obj) => Destroy(obj, 0f);
     public static void Destroy(Object obj, float t) => Engine.Destroy(obj, t);
     public static void DestroyImmediate(Object obj) => Engine.Kill(obj);
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.Kill(obj);
     public static void DontDestroyOnLoad(Object target) { }
-    public static T Instantiate<T>(T original) where T : Object => Cloner.Make(original, null, true, null, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Make(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Make(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Make(original, null, true, position, rotation);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Make(original, parent, true, position, rotation);
@@ -54,16 +49,13 @@ public sealed class GameObject : Object
 {
     internal readonly List<Component> comps = new();
     internal bool self = true;
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name)
     {
         this.name = name;
         Attach(new Transform());
         Engine.Objects.Add(this);
     }
-    public GameObject(string name, params Type[] components) : this(name) { foreach (var c in components) AddComponent(c); }
     public Transform transform => (Transform)comps[0];
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool activeSelf => self;
@@ -86,8 +78,6 @@ public sealed class GameObject : Object
         return c;
     }
     public T GetComponent<T>() { foreach (var c in comps) if (!c.dead && c is T t) return t; return default; }
-    public Component GetComponent(Type type) { foreach (var c in comps) if (!c.dead && type.IsInstanceOfType(c)) return c; return null; }
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => comps.Where(c => !c.dead).OfType<T>().ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -102,16 +92,7 @@ public sealed class GameObject : Object
         foreach (var c in t.go.comps) if (!c.dead && c is T x) list.Add(x);
         foreach (var k in t.kids) Below(k, all, list);
     }
-    public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-    public T[] GetComponentsInParent<T>(bool includeInactive = false)
-    {
-        var list = new List<T>();
-        for (var t = transform; t is not null; t = t.par)
-            if (includeInactive || t.go.activeInHierarchy) list.AddRange(t.go.GetComponents<T>());
-        return list.ToArray();
-    }
     public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Objects.Where(g => !g.dead && g.tag == tag && g.activeInHierarchy).ToArray();
-    public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(g => !g.dead && g.activeInHierarchy && g.name == name);
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
         var g = new GameObject(type.ToString());
@@ -140,13 +121,9 @@ public class Component : Object
     public string tag { get => go.tag; set => go.tag = value; }
     public bool CompareTag(string tag) => go.CompareTag(tag);
     public T GetComponent<T>() => go.GetComponent<T>();
-    public Component GetComponent(Type type) => go.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
     public T[] GetComponents<T>() => go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -165,7 +142,6 @@ public class MonoBehaviour : Behaviour
     internal bool awoke, started, onEnabled;
     internal Magic magic;
     public MonoBehaviour() => magic = Magic.For(GetType());
-    public bool useGUILayout { get; set; } = true;
     public Coroutine StartCoroutine(IEnumerator routine)
     {
         if (routine == null) throw new NullReferenceException("routine is null");
@@ -180,9 +156,6 @@ public class MonoBehaviour : Behaviour
         Engine.Advance(r);
         return r;
     }
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-    public void StopCoroutine(IEnumerator routine) { foreach (var r in Engine.Routines) if (ReferenceEquals(r.owner, this) && r.stack.LastOrDefault() == routine) r.done = true; }
-    public void StopAllCoroutines() => Engine.StopRoutines(this);
 }
 
 public class ScriptableObject : Object
@@ -221,12 +194,7 @@ public abstract class CustomYieldInstruction : IEnumerator
     public bool MoveNext() => keepWaiting;
     public void Reset() { }
 }
-public class AsyncOperation : YieldInstruction
-{
-    public bool isDone => true;
-    public float progress => 1f;
-    public bool allowSceneActivation { get; set; } = true;
-}
+public class AsyncOperation : YieldInstruction { }
 public sealed class Coroutine : YieldInstruction
 {
     internal MonoBehaviour owner;
@@ -547,13 +515,9 @@ public static class Time
 {
     public static float time => (float)Engine.time;
     public static float deltaTime => Engine.inFixed ? fixedDeltaTime : Frames.Dt * timeScale;
-    public static float unscaledDeltaTime => Frames.Dt;
-    public static float unscaledTime => (float)Engine.real;
     public static float realtimeSinceStartup => (float)Engine.real;
-    public static float fixedTime => (float)Engine.fixedTime;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float timeScale { get; set; } = 1f;
-    public static int frameCount => Frames.Count;
 }
 
 public static class Application
@@ -562,7 +526,6 @@ public static class Application
     public static event LogCallback logMessageReceived;
     public static bool QuitCalled;
     public static void Quit() => QuitCalled = true;
-    public static void Quit(int exitCode) => QuitCalled = true;
     public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-persistent");
     internal static void Log(string condition, string stack, LogType type)
     {
@@ -573,14 +536,7 @@ public static class Application
 
 public static class Debug
 {
-    public static bool isDebugBuild => false;
     static void Send(object m, LogType t) => Application.Log(m?.ToString() ?? "Null", t == LogType.Log ? "" : new System.Diagnostics.StackTrace(2, true).ToString(), t);
-    public static void Log(object message) => Send(message, LogType.Log);
-    public static void Log(object message, Object context) => Send(message, LogType.Log);
-    public static void LogWarning(object message) => Send(message, LogType.Warning);
-    public static void LogWarning(object message, Object context) => Send(message, LogType.Warning);
     public static void LogError(object message) => Send(message, LogType.Error);
-    public static void LogError(object message, Object context) => Send(message, LogType.Error);
-    public static void LogException(Exception exception) => LogException(exception, null);
     public static void LogException(Exception exception, Object context) => Application.Log($"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "", LogType.Exception);
 }

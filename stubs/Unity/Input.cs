@@ -1,4 +1,4 @@
-// Stand-in for the Unity Input System: the keyboard's keys and the player's actions, set by the host (stand-in Keyboard.Set/Press, InputAction.Set/SetPressed).
+// Stand-in for the Unity Input System: the keyboard's keys and the player's actions, set by the host (stand-in Keyboard.Press, InputAction.Set/SetPressed).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,7 +38,6 @@ public class Keyboard : InputDevice
         keys = Enum.GetValues(typeof(Key)).Cast<Key>().Select(k => new KeyControl(k)).ToArray();
     }
     public KeyControl this[Key key] => keys[(int)key];
-    public void Set(Key key, bool down) { if (down) held.Add(key); else held.Remove(key); }
     public void Press(Key key) => pressed.Add(key);
     // Input is read at the start of each frame.
     internal void Tick()
@@ -49,7 +48,7 @@ public class Keyboard : InputDevice
     internal void Clear() { held.Clear(); pressed.Clear(); foreach (var k in keys) k.now = k.was = false; }
 }
 
-public enum InputActionType { Value, Button, PassThrough }
+public enum InputActionType { Value }
 
 public sealed class InputAction
 {
@@ -59,10 +58,6 @@ public sealed class InputAction
     { this.name = name; this.type = type; }
     public string name { get; }
     public InputActionType type { get; }
-    public bool enabled { get; private set; } = true;
-    public event Action<CallbackContext> started, performed, canceled;
-    public void Enable() => enabled = true;
-    public void Disable() => enabled = false;
     public TValue ReadValue<TValue>() where TValue : struct => value is TValue v ? v : default;
     public bool IsPressed() => down;
     public void Set(object value) => this.value = value;
@@ -74,10 +69,6 @@ public sealed class InputAction
         readonly bool done;
         public CallbackContext(bool performed) => done = performed;
         public bool performed => done;
-        public bool started => false;
-        public bool canceled => false;
-        public TValue ReadValue<TValue>() where TValue : struct => default;
-        public bool ReadValueAsButton() => done;
     }
 }
 
@@ -86,9 +77,6 @@ public class InputActionAsset : ScriptableObject
     readonly Dictionary<string, InputAction> actions = new(StringComparer.OrdinalIgnoreCase);
     public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         => actions.TryGetValue(actionNameOrId, out var a) ? a : actions[actionNameOrId] = new InputAction(actionNameOrId);
-    public InputAction this[string actionNameOrId] => FindAction(actionNameOrId);
-    public void Enable() { }
-    public void Disable() { }
 }
 
 public class PlayerInput : MonoBehaviour

@@ -9,7 +9,6 @@ public struct Vector2 : IEquatable<Vector2>
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0, 0);
-    public static Vector2 one => new(1, 1);
     public static Vector2 up => new(0, 1);
     public static Vector2 down => new(0, -1);
     public static Vector2 left => new(-1, 0);
@@ -18,19 +17,9 @@ public struct Vector2 : IEquatable<Vector2>
     public float magnitude => (float)Math.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
     public void Normalize() => this = normalized;
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
     public bool Equals(Vector2 o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -42,7 +31,6 @@ public struct Vector3 : IEquatable<Vector3>
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
@@ -70,7 +58,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 Project(Vector3 v, Vector3 n) { float d = Dot(n, n); return d < 1e-15f ? zero : n * (Dot(v, n) / d); }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
     public static Vector3 MoveTowards(Vector3 a, Vector3 b, float step)
@@ -103,8 +90,6 @@ public struct Vector4
 {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-    public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
     public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
 }
 
@@ -127,8 +112,6 @@ public struct Quaternion : IEquatable<Quaternion>
                    (xy + wz) * v.x + (1 - (xx + zz)) * v.y + (yz - wx) * v.z,
                    (xz - wy) * v.x + (yz + wx) * v.y + (1 - (xx + yy)) * v.z);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
     public Quaternion normalized { get { float m = (float)Math.Sqrt(Dot(this, this)); return m < 1e-6f ? identity : new(x / m, y / m, z / m, w / m); } }
@@ -219,7 +202,6 @@ public struct Matrix4x4
         get => A()[i];
         set { var a = A(); a[i] = value; (m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33) = (a[0], a[1], a[2], a[3], a[4], a[5], a[6], a[7], a[8], a[9], a[10], a[11], a[12], a[13], a[14], a[15]); }
     }
-    public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
     public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 lossyScale => new(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
     public Quaternion rotation
@@ -235,17 +217,15 @@ public struct Matrix4x4
 
 public static class Mathf
 {
-    public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
+    public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity;
     public static readonly float Epsilon = float.Epsilon;
     internal static string S(float v, string f) => v.ToString(f, CultureInfo.InvariantCulture);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int f) => Math.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -253,9 +233,6 @@ public static class Mathf
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float p) => (float)Math.Exp(p);
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Round(float f) => (float)Math.Round(f);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -263,9 +240,6 @@ public static class Mathf
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
     public static float MoveTowards(float c, float target, float d) => Math.Abs(target - c) <= d ? target : c + Sign(target - c) * d;
     public static float MoveTowardsAngle(float c, float target, float d)
     {
@@ -286,22 +260,7 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
-    public static Color red => new(1, 0, 0);
-    public static Color green => new(0, 1, 0);
-    public static Color blue => new(0, 0, 1);
-    public static Color gray => new(0.5f, 0.5f, 0.5f);
-    public static Color grey => gray;
-    public static Color clear => new(0, 0, 0, 0);
     public Color gamma => new(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
-    public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
-    public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static bool operator ==(Color x, Color y) => x.Equals(y);
-    public static bool operator !=(Color x, Color y) => !x.Equals(y);
-    public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color c && Equals(c);
     public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
@@ -314,22 +273,13 @@ public struct Color32
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     public static implicit operator Color32(Color c) => new(B(c.r), B(c.g), B(c.b), B(c.a));
-    public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 }
 
 public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
     public float yMax => y + height;
-    public Vector2 position => new(x, y);
-    public Vector2 size => new(width, height);
-    public Vector2 center => new(x + width / 2, y + height / 2);
-    public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
     public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
 }
 
@@ -344,9 +294,7 @@ public struct Bounds
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
-    public void Expand(Vector3 amount) => extents += amount * 0.5f;
     public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
-    public bool Intersects(Bounds o) { Vector3 a = min, b = max, c = o.min, d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
     public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
     public override string ToString() => $"Center: {center}, Extents: {extents}";
@@ -358,7 +306,6 @@ public struct Ray
     public Ray(Vector3 origin, Vector3 direction) { o = origin; d = direction.normalized; }
     public Vector3 origin { get => o; set => o = value; }
     public Vector3 direction { get => d; set => d = value.normalized; }
-    public Vector3 GetPoint(float distance) => o + d * distance;
 }
 
 // A seedable xorshift128 generator, as in Unity.
@@ -387,15 +334,10 @@ public static class Random
         }
     }
     public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-    public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(value); return new(r * Mathf.Cos(a), r * Mathf.Sin(a)); } }
 }
 
 public struct LayerMask
 {
-    int mask;
-    public int value { get => mask; set => mask = value; }
-    public static implicit operator int(LayerMask m) => m.mask;
-    public static implicit operator LayerMask(int i) => new() { mask = i };
     // The game's project settings: Unity's built-in layers and the game's own.
     static readonly string[] names =
     {
@@ -405,7 +347,6 @@ public struct LayerMask
         "MiscLevelGeometry", "Terrain", "PlaceableShipObjects", "PlacementBlocker", "Railing", "DecalStickableSurface", "", ""
     };
     public static int NameToLayer(string name) => name == "" ? -1 : Array.IndexOf(names, name);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] : "";
     public static int GetMask(params string[] layerNames)
     {
         int m = 0;

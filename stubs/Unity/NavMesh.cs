@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.AI's NavMesh: the walkable ground is found with the physics stand-in, paths are straight.
-using System;
 using System.Linq;
 using Q = UnityEngine.QueryTriggerInteraction;
 
@@ -13,14 +12,13 @@ public struct NavMeshHit
     public int mask { get; set; }
     public bool hit { get; set; }
 }
-public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+public enum NavMeshPathStatus { PathComplete, PathInvalid }
 public sealed class NavMeshPath
 {
     internal Vector3[] c = new Vector3[0];
     public Vector3[] corners => (Vector3[])c.Clone();
     public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     public void ClearCorners() => c = new Vector3[0];
-    public int GetCornersNonAlloc(Vector3[] results) { int n = Math.Min(results.Length, c.Length); Array.Copy(c, results, n); return n; }
 }
 
 // The walkable ground is the top of any solid collider on the level's ground layers, no steeper than 45°.

@@ -16,7 +16,6 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider => c;
-    public Transform transform => c?.transform;
 }
 
 // Oriented-box maths shared by the colliders and queries.
@@ -143,12 +142,11 @@ public class MeshCollider : Collider
 public class CharacterController : Collider
 {
     public Vector3 center;
-    public float radius = 0.5f, height = 2f, slopeLimit = 45f, stepOffset = 0.3f, skinWidth = 0.08f, minMoveDistance = 0.001f;
-    public bool detectCollisions = true, enableOverlapRecovery = true;
+    public float radius = 0.5f, height = 2f, slopeLimit = 45f, stepOffset = 0.3f, skinWidth = 0.08f;
+    public bool detectCollisions = true;
     Vector3 vel; bool grounded; CollisionFlags flags;
     public Vector3 velocity => vel;
     public bool isGrounded => grounded;
-    public CollisionFlags collisionFlags => flags;
     internal override bool Local(out Vector3 c, out Vector3 s) { c = center; s = new Vector3(radius * 2, Math.Max(height, radius * 2), radius * 2); return true; }
     // What a player collides with: the level's solid layers.
     internal static readonly int Solid = LayerMask.GetMask("Default", "Room", "Colliders", "MiscLevelGeometry", "Terrain", "Railing", "PlaceableShipObjects", "DecalStickableSurface");
@@ -184,14 +182,12 @@ public class CharacterController : Collider
         vel = (t.position - start) / Math.Max(Time.deltaTime, 1e-6f);
         return f;
     }
-    public bool SimpleMove(Vector3 speed) { Move(speed * Time.deltaTime + Physics.gravity * Time.deltaTime); return grounded; }
 }
 
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+    public const int DefaultRaycastLayers = -5, AllLayers = -1;
     public static bool queriesHitTriggers { get; set; } = true;
-    public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
     internal static readonly List<Collider> colliders = new();
     public static void SyncTransforms() { }
 
@@ -217,20 +213,10 @@ public static class Physics
         return Nearest(_ => true, mask, q, c => c.Sweep(o, dir, max, Vector3.zero, s, r, out var h) ? h : null, out hit);
     }
 
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, Q queryTriggerInteraction = Q.UseGlobal)
-        => Sweep(origin, direction, maxDistance, Vector3.zero, 0, layerMask, queryTriggerInteraction, out _);
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, Q queryTriggerInteraction = Q.UseGlobal)
         => Sweep(origin, direction, maxDistance, Vector3.zero, 0, layerMask, queryTriggerInteraction, out hitInfo);
-    public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, Q queryTriggerInteraction = Q.UseGlobal)
-        => Sweep(ray.origin, ray.direction, maxDistance, Vector3.zero, 0, layerMask, queryTriggerInteraction, out _);
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, Q queryTriggerInteraction = Q.UseGlobal)
         => Sweep(ray.origin, ray.direction, maxDistance, Vector3.zero, 0, layerMask, queryTriggerInteraction, out hitInfo);
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, Q queryTriggerInteraction = Q.UseGlobal)
-    {
-        var d = direction.normalized; var list = new List<RaycastHit>();
-        foreach (var c in colliders) if (Counts(c, layerMask, queryTriggerInteraction) && c.Sweep(origin, d, maxDistance, Vector3.zero, Vector3.zero, 0, out var h)) list.Add(h);
-        return list.ToArray();
-    }
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, Q queryTriggerInteraction = Q.UseGlobal)
         => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, Q queryTriggerInteraction = Q.UseGlobal)

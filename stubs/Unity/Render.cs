@@ -26,19 +26,15 @@ public sealed class Mesh : Object
     static T[] C<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
     public Vector3[] vertices { get => C(v); set => v = C(value); }
     public Vector3[] normals { get => C(n); set => n = C(value); }
-    public Vector4[] tangents { get => C(tan); set => tan = C(value); }
-    public Vector2[] uv { get => C(uv0); set => uv0 = C(value); }
     public BoneWeight[] boneWeights { get => C(bw); set => bw = C(value); }
     public Matrix4x4[] bindposes { get => C(bp); set => bp = C(value); }
     public int[] triangles { get => subs.SelectMany(s => s).ToArray(); set { subs = new() { C(value) }; RecalculateBounds(); } }
-    public int vertexCount => v.Length;
     public int subMeshCount
     {
         get => subs.Count;
         set { while (subs.Count < value) subs.Add(new int[0]); if (value >= 0 && subs.Count > value) subs.RemoveRange(value, subs.Count - value); }
     }
     public Bounds bounds { get; set; }
-    public bool isReadable => true;
     internal override Object Dup()
     {
         var m = (Mesh)base.Dup();
@@ -55,8 +51,6 @@ public sealed class Mesh : Object
         subs[submesh] = C(triangles);
         if (calculateBounds) RecalculateBounds();
     }
-    public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
-    public int[] GetTriangles(int submesh) => C(subs[submesh]);
     public void RecalculateBounds()
     {
         if (v.Length == 0) { bounds = default; return; }
@@ -76,7 +70,6 @@ public sealed class Mesh : Object
         n = sum.Select(x => x.normalized).ToArray();
     }
     public void RecalculateTangents() => tan = Enumerable.Repeat(new Vector4(1, 0, 0, 1), v.Length).ToArray();
-    public void Clear() { v = new Vector3[0]; n = new Vector3[0]; tan = new Vector4[0]; uv0 = new Vector2[0]; bw = new BoneWeight[0]; subs = new() { new int[0] }; bounds = default; }
     internal static Mesh Box(string name, Vector3 size)
     {
         var h = size * 0.5f; var m = new Mesh { name = name };
@@ -93,7 +86,6 @@ public class Shader : Object
 {
     static readonly Dictionary<string, Shader> found = new();
     public static Shader Find(string name) => found.TryGetValue(name, out var s) ? s : found[name] = new Shader { name = name };
-    public static int PropertyToID(string name) => name.GetHashCode();
 }
 
 public class Material : Object
@@ -109,32 +101,23 @@ public class Material : Object
     internal override Object Dup() => new Material(this);
     public Shader shader { get; set; }
     public int renderQueue { get; set; } = 2000;
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     T Get<T>(string n) => props.TryGetValue(n, out var o) && o is T t ? t : default;
     public bool HasProperty(string name) => props.ContainsKey(name);
     public void SetColor(string name, Color value) => props[name] = value;
     public Color GetColor(string name) => Get<Color>(name);
     public void SetFloat(string name, float value) => props[name] = value;
-    public float GetFloat(string name) => Get<float>(name);
-    public void SetInt(string name, int value) => props[name] = (float)value;
     public void SetTexture(string name, Texture value) => props[name] = value;
     public Texture GetTexture(string name) => Get<Texture>(name);
-    public void EnableKeyword(string keyword) => words.Add(keyword);
-    public void DisableKeyword(string keyword) => words.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => words.Contains(keyword);
 }
 
-public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, RG16 = 62, R8 = 63 }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum FilterMode { Point, Bilinear, Trilinear }
+public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, RGBA4444 = 13, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, RG16 = 62, R8 = 63 }
+public enum TextureWrapMode { Clamp = 1 }
 
 public class Texture : Object
 {
     public virtual int width { get; set; }
     public virtual int height { get; set; }
     public TextureWrapMode wrapMode { get; set; }
-    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 }
 
 public class Texture2D : Texture
@@ -191,8 +174,6 @@ public class Texture2D : Texture
         }
         encoded = null;
     }
-    public Color GetPixel(int x, int y) => GetPixel32(Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1));
-    public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) SetPixel32(y * width + x, color); }
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
     public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
     static Texture2D white;
@@ -212,8 +193,6 @@ public class RenderTexture : Texture
     public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
     public int depth { get; set; }
     public static RenderTexture active { get; set; }
-    public bool Create() => true;
-    public void Release() { }
 }
 
 public static class ImageConversion
@@ -293,15 +272,14 @@ public sealed class Sprite : Object
         => new() { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
 }
 
-public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+public enum SkinQuality { Bone4 = 4 }
 
 public class Renderer : Component
 {
     public bool enabled = true;
     public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-    public bool receiveShadows = true, forceRenderingOff;
+    public bool forceRenderingOff;
     internal Material[] mats = new Material[0];
-    Material[] own;
     public Bounds localBounds;
     public Material sharedMaterial
     {
@@ -309,19 +287,6 @@ public class Renderer : Component
         set { if (mats.Length == 0) mats = new[] { value }; else mats[0] = value; }
     }
     public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = value == null ? new Material[0] : (Material[])value.Clone(); }
-    // The first use of material(s) gives this renderer its own copies, as in Unity.
-    public Material[] materials
-    {
-        get
-        {
-            if (own == null || own.Length != mats.Length) own = new Material[mats.Length];
-            for (int i = 0; i < mats.Length; i++)
-                if (mats[i] is not null && !ReferenceEquals(mats[i], own[i])) mats[i] = own[i] = new Material(mats[i]) { name = mats[i].name + " (Instance)" };
-            return (Material[])mats.Clone();
-        }
-        set => sharedMaterials = value;
-    }
-    public Material material { get => mats.Length > 0 ? materials[0] : null; set => sharedMaterial = value; }
     public bool isVisible => enabled && go.activeInHierarchy;
     internal virtual Mesh Shown => GetComponent<MeshFilter>()?.sharedMesh;
     public Bounds bounds
@@ -344,13 +309,11 @@ public class SkinnedMeshRenderer : Renderer
     public Transform[] bones = new Transform[0];
     public Transform rootBone;
     public SkinQuality quality;
-    public bool updateWhenOffscreen;
     internal override Mesh Shown => sharedMesh;
 }
 public class MeshFilter : Component
 {
     public Mesh sharedMesh;
-    public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 public class Camera : Behaviour
@@ -361,7 +324,6 @@ public class Camera : Behaviour
     public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
     public int cullingMask = -1;
     public RenderTexture targetTexture;
-    public static Camera main => all.FirstOrDefault(c => !c.dead && c.isActiveAndEnabled && c.CompareTag("MainCamera"));
     public float aspect => targetTexture != null ? targetTexture.width / (float)targetTexture.height : Screen.width / (float)Screen.height;
     public void CopyFrom(Camera other)
     {
@@ -369,7 +331,6 @@ public class Camera : Behaviour
         cullingMask = other.cullingMask; targetTexture = other.targetTexture; depth = other.depth;
         transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
     }
-    public void Render() { }
     public Vector3 WorldToViewportPoint(Vector3 position)
     {
         var l = transform.InverseTransformDirection(position - transform.position);
@@ -378,19 +339,16 @@ public class Camera : Behaviour
     }
 }
 
-public enum LightType { Spot, Directional, Point, Area, Disc }
+public enum LightType { Spot, Point }
 public class Light : Behaviour
 {
     public LightType type = LightType.Point;
-    public Color color = Color.white;
     public float intensity = 1f, range = 10f, spotAngle = 30f;
 }
 
 public class Animator : Behaviour
 {
     readonly Dictionary<int, object> p = new();
-    public float speed = 1f;
-    public bool applyRootMotion;
     public static int StringToHash(string name)
     {
         unchecked { int h = (int)2166136261; foreach (char c in name) h = (h ^ c) * 16777619; return h; }
@@ -398,16 +356,5 @@ public class Animator : Behaviour
     T Get<T>(int id) => p.TryGetValue(id, out var o) && o is T t ? t : default;
     static int H(string n) => StringToHash(n);
     public bool GetBool(string name) => Get<bool>(H(name));
-    public bool GetBool(int id) => Get<bool>(id);
     public void SetBool(string name, bool value) => p[H(name)] = value;
-    public void SetBool(int id, bool value) => p[id] = value;
-    public float GetFloat(string name) => Get<float>(H(name));
-    public void SetFloat(string name, float value) => p[H(name)] = value;
-    public void SetFloat(int id, float value) => p[id] = value;
-    public int GetInteger(string name) => Get<int>(H(name));
-    public void SetInteger(string name, int value) => p[H(name)] = value;
-    public void SetTrigger(string name) => p[H(name)] = true;
-    public void SetTrigger(int id) => p[id] = true;
-    public void ResetTrigger(string name) => p.Remove(H(name));
-    public void Play(string stateName, int layer = -1, float normalizedTime = 0f) { }
 }

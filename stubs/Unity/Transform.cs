@@ -38,9 +38,6 @@ public class Transform : Component, IEnumerable
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
     public Transform parent { get => par; set => SetParent(value, true); }
-    public Transform root { get { var t = this; while (t.par is not null) t = t.par; return t; } }
-    public int childCount => kids.Count;
-    public Transform GetChild(int index) => kids[index];
     public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
     public Transform Find(string n)
     {
@@ -90,27 +87,11 @@ public class Transform : Component, IEnumerable
     }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { LP = localPosition; this.localRotation = localRotation; }
     public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
     {
         var q = Quaternion.Euler(eulers);
         if (relativeTo == Space.Self) localRotation = lr * q; else rotation = q * rotation;
-    }
-    public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-    {
-        if (relativeTo == Space.Self) localRotation = lr * Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-    {
-        var d = worldPosition - position;
-        if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp);
     }
 }
