@@ -31,7 +31,7 @@ public class Keyboard : InputDevice
 {
     public static Keyboard current { get; } = new();
     readonly KeyControl[] keys;
-    readonly HashSet<Key> held = new(), pressed = new();
+    readonly HashSet<Key> pressed = new();
     Keyboard()
     {
         name = displayName = "Keyboard";
@@ -42,10 +42,10 @@ public class Keyboard : InputDevice
     // Input is read at the start of each frame.
     internal void Tick()
     {
-        foreach (var k in keys) { k.was = k.now; k.now = held.Contains(k.keyCode) || pressed.Contains(k.keyCode); }
+        foreach (var k in keys) { k.was = k.now; k.now = pressed.Contains(k.keyCode); }
         pressed.Clear();
     }
-    internal void Clear() { held.Clear(); pressed.Clear(); foreach (var k in keys) k.now = k.was = false; }
+    internal void Clear() { pressed.Clear(); foreach (var k in keys) k.now = k.was = false; }
 }
 
 public enum InputActionType { Value }
