@@ -28,6 +28,8 @@ namespace PegasusMod
 
         private static bool? present;
         private static bool registered;
+        // What Coroner gave back for each key, boxed so that no field names a Coroner type.
+        private static readonly System.Collections.Generic.Dictionary<string, object> causes = new();
         /// <summary>
         /// Starting times of -100 keep deaths early in a session from matching.
         /// </summary>
@@ -99,15 +101,15 @@ namespace PegasusMod
             foreach (string key in new[] { Taming, FellOff, Lightning })
             {
                 // Each key is registered only once, however often Setup runs.
-                if (!Coroner.API.IsRegistered(key)) Coroner.API.Register(key);
+                if (!Coroner.API.IsRegistered(key)) causes[key] = Coroner.API.Register(key);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Tell(PlayerControllerB player, string key)
         {
-            // Passes on what Register returns for this key.
-            Coroner.API.SetCauseOfDeath(player, Coroner.API.Register(key));
+            // Passes on the cause that Register gave for this key.
+            Coroner.API.SetCauseOfDeath(player, (Coroner.AdvancedCauseOfDeath)causes[key]);
         }
 
         [HarmonyPatch(typeof(PlayerControllerB))]

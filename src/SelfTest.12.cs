@@ -43,8 +43,10 @@ namespace PegasusMod {
             // Height of the midpoint of legs[0] and legs[3] above the mount's own origin.
             float hips = (legs[0].position.y + legs[3].position.y) / 2 - p.transform.position.y;
             Note($"sit: knees {standing:0.00} m apart standing, {sitting:0.00} m riding (feet {feet:0.00} m), hips {hips:0.00} m above the ground, thighs drop {knees:0.00} of their length");
-            Check("sit: its rider's legs are either side of it", () => legs[2].position.x < p.transform.position.x && legs[5].position.x > p.transform.position.x ? null : "both on one side");
-            Check("sit: their thighs are bent forwards", () => legs[0].position.z > legs[1].position.z && legs[3].position.z > legs[4].position.z ? null : "they aren't");
+            // Where a bone is as the mount sees it, so that its facing doesn't matter.
+            Vector3 On(Transform bone) => p.transform.InverseTransformPoint(bone.position);
+            Check("sit: its rider's legs are either side of it", () => On(legs[2]).x < 0 && On(legs[5]).x > 0 ? null : "both on one side");
+            Check("sit: their thighs are bent forwards", () => On(legs[0]).z > On(legs[1]).z && On(legs[3]).z > On(legs[4]).z ? null : "they aren't");
             Check("sit: they still aren't marked as seated", () => !p.RiderPlayer.isPlayerSitting ? null : "they are");
 
             Transform[] bones = me.playerBodyAnimator.GetComponentsInChildren<Transform>(true);

@@ -398,8 +398,12 @@ internal static partial class SelfTest
             (float)Plugin.C.ThrowMin.DefaultValue == 18 && (float)Plugin.C.ThrowMax.DefaultValue == 34
                 ? null : "it doesn't");
         // Pinning both limits to 34 makes the climb exactly 34 m, so want must be 34.
+        float throwMin = Plugin.C.ThrowMin.Value, throwMax = Plugin.C.ThrowMax.Value;
         Plugin.C.ThrowMin.Value = Plugin.C.ThrowMax.Value = 34;
         Wild.JumpedOn(w, me, 0.9f);
+        // The climb is picked on jumping on, so the limits go back at once.
+        Plugin.C.ThrowMin.Value = throwMin;
+        Plugin.C.ThrowMax.Value = throwMax;
         float want = w.BreakTop, top = 0, above = 0;
         bool late = true;
         float end = Time.time + 20;

@@ -20,11 +20,11 @@ namespace Coroner
 
         public static bool IsRegistered(string key) => Registered.ContainsKey(key);
 
-        // A key already registered gives back its cause.
+        // A key can be registered only once.
         public static AdvancedCauseOfDeath Register(string key)
         {
-            if (Registered.TryGetValue(key, out var c)) return c;
-            Registered[key] = c = new AdvancedCauseOfDeath { Key = key };
+            if (Registered.ContainsKey(key)) throw new System.ArgumentException("Cause of death already registered: " + key);
+            var c = Registered[key] = new AdvancedCauseOfDeath { Key = key };
             Plugin.Log?.LogInfo("Registered cause of death " + key);
             return c;
         }
