@@ -193,7 +193,7 @@ namespace PegasusMod
         {
             // One RGB triple per map entry. The map must hold no more than 512 × 512 entries, or
             // writes run past the buffer.
-            byte[] px = new byte[512 * 512 * 3];
+            byte[] px = new byte[CoatMap.Size * CoatMap.Size * 3];
             Plain(out double r, out double g, out double b);
             for (int i = 0; i < map.Part.Length; i++)
             {

@@ -130,7 +130,7 @@ internal class Mind
             180f * dt
           );
       }
-      // The feed happens once, when the 1 second set on reaching the net runs out.
+      // The feed happens once, when the EatSeconds set on reaching the net run out.
       if (Time.time >= until)
       {
         Haynet.Eat(p);
@@ -226,8 +226,8 @@ internal class Mind
       waitFrom = Time.time;
       ghost = false;
       corners = null;
-      // It waits 6 to 20 seconds, or 1 second before it eats.
-      until = Time.time + (eat ? 1f : Random.Range(6f, 20f));
+      // It waits 6 to 20 seconds, or EatSeconds before it eats.
+      until = Time.time + (eat ? Haynet.EatSeconds : Random.Range(6f, 20f));
       return;
     }
 

@@ -284,7 +284,7 @@ internal static class Model
             }
             if (Materials == null) return; // let go of again while it was being drawn
 
-            Texture = new Texture2D(512, 512, TextureFormat.RGB24, true) { name = "PegasusCoat" + Number, hideFlags = HideFlags.HideAndDontSave };
+            Texture = new Texture2D(CoatMap.Size, CoatMap.Size, TextureFormat.RGB24, true) { name = "PegasusCoat" + Number, hideFlags = HideFlags.HideAndDontSave };
             Texture.wrapMode = TextureWrapMode.Clamp;
             // The painted bytes must be exactly 512 × 512 × 3 = 786432 to fill the top level of an
             // RGB24 texture.
@@ -474,9 +474,9 @@ internal class PegAnim : MonoBehaviour
             var p = Cargo.BagPlaces[bags.Count / 2]; float side = bags.Count % 2 == 0 ? 1 : -1;
 
             var holder = new GameObject("Saddlebag") { layer = gameObject.layer };
-            // The places are divided by 1.45, the same as Model.Scale, because BoneNear and Hang
-            // work in the model file's own units.
-            var at = new Vector3(p.Out * side, p.Up, p.Forward) / 1.45f;
+            // The places are divided by Model.Scale, because BoneNear and Hang work in the model
+            // file's own units.
+            var at = new Vector3(p.Out * side, p.Up, p.Forward) / Model.Scale;
             var turn = Quaternion.AngleAxis(p.Tip * side, Vector3.forward) *
                        Quaternion.AngleAxis(p.Turn * side, Vector3.up);
             Model.Hang(holder.transform, Bones, Model.BoneNear(at), at, turn);

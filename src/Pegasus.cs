@@ -179,7 +179,7 @@ internal class Pegasus : MonoBehaviour
         netPos = transform.position;
         look = new GameObject("Look").transform;
         look.SetParent(transform, false);
-        Anim = Model.Build(look, 1.45f, 0, Data?.Coat ?? 0);
+        Anim = Model.Build(look, Model.Scale, 0, Data?.Coat ?? 0);
         speaker = Sounds.Speaker(gameObject);
         if (Data != null)
         {
@@ -403,7 +403,7 @@ internal class Pegasus : MonoBehaviour
         else if (s < 0.25f)
             Anim.Play(Rider < 0 && Mind.Grazing ? "graze" : "idle", 1f, 0.5f);
         else if (s < TallRidden)
-            Anim.Play("walk", s / 1.01645f, 0.25f);
+            Anim.Play("walk", s / (Model.WalkSpeed * Model.Scale), 0.25f);
         else
             Anim.Play("gallop", Mathf.Lerp(1.2f, 2.3f, s / cruise), 0.25f);
 

@@ -284,7 +284,7 @@ internal static partial class SelfTest
             if (Mathf.Abs(chest) > 85f) return $"their chest is {chest:0} degrees round";
             // The head follows the turn up to 75 degrees, give or take 8. A turn of 30 expects 22
             // to 38; a turn of 120 expects 67 to 83.
-            var fault = Near(Mathf.Abs(headTurn), Mathf.Min(Mathf.Abs(turn), 75f), 8f, "head");
+            var fault = Near(Mathf.Abs(headTurn), Mathf.Min(Mathf.Abs(turn), Riding.MostTwist), 8f, "head");
             if (fault != null) return fault;
             // The sign test is skipped for turns under 5 degrees and past 150, where a small or
             // near-180 turn can land on either side of zero.

@@ -183,7 +183,7 @@ namespace PegasusMod
                 // The painted texture must be the one on the first material's base color map, and
                 // 512 wide.
                 if (look.Texture == null || p.Anim.Skin.sharedMaterials[0].GetTexture("_BaseColorMap") != look.Texture) return "no texture";
-                return look.Texture.width == 512 ? null : "the wrong size";
+                return look.Texture.width == CoatMap.Size ? null : "the wrong size";
             });
 
             int own = p.Data.Coat;
@@ -478,7 +478,7 @@ namespace PegasusMod
             wall.transform.position = at + Vector3.up * (high / 2f - 1f);
             wall.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             wall.transform.localScale = new Vector3(wide, high, 0.4f);
-            wall.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit"));
+            wall.GetComponent<MeshRenderer>().sharedMaterial = new Material(Plugin.Shader);
             return wall;
         }
     }

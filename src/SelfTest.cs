@@ -372,7 +372,7 @@ namespace PegasusMod
             done = true;
             // ALL PASSED needs at least one pass, so a run with no checks reports "0 FAILED".
             results.Insert(0, (failed == 0 && passed > 0 ? "ALL PASSED" : $"{failed} FAILED")
-                + $": {passed} passed, {failed} failed  ({System.DateTime.Now:yyyy-MM-dd HH:mm:ss}, Pegasus in a Jar 0.1.1)");
+                + $": {passed} passed, {failed} failed  ({System.DateTime.Now:yyyy-MM-dd HH:mm:ss}, {Plugin.Name} {Plugin.Version})");
             if (errors.Count > 0) results.Add("ERRORS  " + string.Join(" || ", errors));
             File.WriteAllLines(ResultsPath, results);
         }
