@@ -188,7 +188,7 @@ public sealed class Session : IDisposable
             "jar" => Object.FindObjectsOfType<Jar>().Where(j => !j.isHeld),
             "item" => Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld && g.grabbable && g.GetComponent<Renderer>() is var r && (r == null || r.enabled) && g is not Jar
                 && g.itemProperties.itemName.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0),
-            "net" => Haynet.Net_ != null ? new[] { Haynet.Net_.transform } : new Component[0],
+            "net" => Haynet.Root != null ? new[] { Haynet.Root.transform } : new Component[0],
             _ => throw new ArgumentException("face pegasus, jar, item or net"),
         };
         var c = all.OrderBy(x => Vector3.Distance(x.transform.position, me)).FirstOrDefault();

@@ -72,9 +72,9 @@ namespace PegasusMod
             {
                 // Both rolls are taken for every leg. Four legs in ten get a sock from 0.12 to
                 // 0.62 up the leg; a height roll of 0.5 gives 0.12 + 0.125 = 0.245.
-                double soc = roll.Next();
+                double sockRoll = roll.Next();
                 double height = roll.Next();
-                Sock[i] = soc < 0.4 ? 0.12 + 0.5 * height * height : 0;  // squared: usually just the coronet
+                Sock[i] = sockRoll < 0.4 ? 0.12 + 0.5 * height * height : 0;  // squared: usually just the coronet
             }
             // Each leg's jitter lies between 0.86 and 1.14.
             for (int i = 0; i < 4; i++)
@@ -385,8 +385,8 @@ namespace PegasusMod
             if (hoof)
             {
                 // dark hoof, or pale under a white leg
-                double out1 = white > .5 ? 1 : 0;
-                r = Lerp(.17, .72, out1); g = Lerp(.15, .63, out1); b = Lerp(.14, .52, out1);
+                double pale = white > .5 ? 1 : 0;
+                r = Lerp(.17, .72, pale); g = Lerp(.15, .63, pale); b = Lerp(.14, .52, pale);
                 return;
             }
             double muzzle = part == Region.Head ? Step(.9, .99, Along(y, z)) : 0;   // pale pink nose
@@ -411,10 +411,10 @@ namespace PegasusMod
             int band = hair || part == Region.Ear ? 2 : 0;
             // This blend value picks the body's place between the palette's body and highlight
             // rows.
-            double band2 = Clamp(BodyNoise.Value(seed ^ 77, ux * .13, uy * .13, uz * .13) * 1.5 - .25 + mottle * .2);
+            double blend = Clamp(BodyNoise.Value(seed ^ 77, ux * .13, uy * .13, uz * .13) * 1.5 - .25 + mottle * .2);
             for (int c = 0; c < 3; c++)
             {
-                double col = band == 2 ? Palettes[Palette, 2, c] : Lerp(Palettes[Palette, 0, c], Palettes[Palette, 1, c], band2);
+                double col = band == 2 ? Palettes[Palette, 2, c] : Lerp(Palettes[Palette, 0, c], Palettes[Palette, 1, c], blend);
                 if (IsLeg(part))
                 {
                     // Legs are fully the hair colour below height 0.15 and fully the body colour

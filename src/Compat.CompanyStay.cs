@@ -43,7 +43,7 @@ namespace PegasusMod
 
         internal static void Remember()
         {
-            foreach (Pegasus p in Pegasus.All.Where(p => p != null && p.Data != null && !p.Dead && !p.Dying && p.Net_ != null && p.Net_.IsSpawned))
+            foreach (Pegasus p in Pegasus.All.Where(p => p != null && p.Data != null && !p.Dead && !p.Dying && p.NetworkObject != null && p.NetworkObject.IsSpawned))
             {
                 // A pegasus is remembered at its Home when it has one, and at its current spot
                 // only otherwise.

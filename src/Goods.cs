@@ -91,25 +91,25 @@ internal abstract class Goods : GrabbableObject
         GameObject node = new GameObject("ScanNode");
         node.transform.SetParent(obj.transform, false);
         node.transform.localPosition = new Vector3(0f, box.y / 2f, 0f);
-        int scan = LayerMask.NameToLayer("ScanNode");
-        if (scan >= 0)
+        int scanLayer = LayerMask.NameToLayer("ScanNode");
+        if (scanLayer >= 0)
         {
-            node.layer = scan;
+            node.layer = scanLayer;
         }
 
-        BoxCollider box2 = node.AddComponent<BoxCollider>();
-        box2.isTrigger = true;
-        box2.size = Vector3.one * 0.5f;
+        BoxCollider trigger = node.AddComponent<BoxCollider>();
+        trigger.isTrigger = true;
+        trigger.size = Vector3.one * 0.5f;
 
-        ScanNodeProperties scan2 = node.AddComponent<ScanNodeProperties>();
+        ScanNodeProperties scan = node.AddComponent<ScanNodeProperties>();
         // Reads the name that set() filled in above, so set has to run before the scan node is
         // built.
-        scan2.headerText = item.itemName;
-        scan2.subText = "";
-        scan2.nodeType = 0;
-        scan2.minRange = 1;
-        scan2.maxRange = 20;
-        scan2.requiresLineOfSight = true;
+        scan.headerText = item.itemName;
+        scan.subText = "";
+        scan.nodeType = 0;
+        scan.minRange = 1;
+        scan.maxRange = 20;
+        scan.requiresLineOfSight = true;
 
         T good = obj.AddComponent<T>();
         good.grabbable = true;

@@ -23,7 +23,7 @@ namespace PegasusMod
         internal const float Hull = -9.6f;
 
         internal static float Hay;
-        internal static GameObject Net_;
+        internal static GameObject Root;
         static Transform hay;
         static TerminalNode node;
 
@@ -31,14 +31,14 @@ namespace PegasusMod
         {
             Hay = 0f;
             var frame = StartOfRound.Instance.elevatorTransform;
-            Net_ = new GameObject("PegasusHaynet");
-            Net_.transform.SetParent(frame, false);
+            Root = new GameObject("PegasusHaynet");
+            Root.transform.SetParent(frame, false);
             // Hung Tall below At so the top of the net sits at At.
-            Net_.transform.localPosition = At - Vector3.up * Tall;
-            Net_.transform.localRotation = Quaternion.LookRotation(Out);
-            Shape.Haynet.Build(Net_.transform, Tall, Net_.layer);
-            Shape.Haynet.Paint(Net_.transform);
-            hay = Net_.transform.Find("Hay");
+            Root.transform.localPosition = At - Vector3.up * Tall;
+            Root.transform.localRotation = Quaternion.LookRotation(Out);
+            Shape.Haynet.Build(Root.transform, Tall, Root.layer);
+            Shape.Haynet.Paint(Root.transform);
+            hay = Root.transform.Find("Hay");
             float depth = Mathf.Abs(At.z - Hull);
             // The net is turned to face Out, so its negative z runs back to the hull; this bar
             // spans the 0.5 gap plus 0.06.
@@ -55,11 +55,11 @@ namespace PegasusMod
             // The collider is removed so the bars block nothing.
             Object.DestroyImmediate(mesh.GetComponent<Collider>());
             mesh.name = "Hook";
-            mesh.transform.SetParent(Net_.transform, false);
+            mesh.transform.SetParent(Root.transform, false);
             mesh.transform.localPosition = at;
             mesh.transform.localScale = size;
             // Painted again so the new cube takes the net's colours.
-            Shape.Haynet.Paint(Net_.transform);
+            Shape.Haynet.Paint(Root.transform);
         }
 
         // Filling the frame with hay.
@@ -79,8 +79,8 @@ namespace PegasusMod
         internal static bool Stand(out Vector3 spot)
         {
             spot = Vector3.zero;
-            if (Net_ == null) return false;
-            Transform net = Net_.transform;
+            if (Root == null) return false;
+            Transform net = Root.transform;
             // Cast down from 1.75 in front of the net and 0.6 above it, reaching 8 units and
             // ignoring triggers.
             if (!Physics.Raycast(net.position + Vector3.up * 0.6f + net.forward

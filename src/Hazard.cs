@@ -340,7 +340,7 @@ internal static class Hazard
             float top = float.MinValue;
             foreach (Zone z in zones)
             {
-                if (!Live(z) || !Body1(z.Shape, new Vector3(feet.x, to, feet.z)))
+                if (!Live(z) || !BodyIn(z.Shape, new Vector3(feet.x, to, feet.z)))
                 {
                     continue;
                 }
@@ -369,7 +369,7 @@ internal static class Hazard
     }
 
     // the three heights of a body against one trigger
-    private static bool Body1(Collider c, Vector3 feet)
+    private static bool BodyIn(Collider c, Vector3 feet)
     {
         // A fixed 0.3 m margin at each of the three heights.
         return Within(c, feet + Vector3.up * 0.2f, 0.3f)

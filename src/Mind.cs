@@ -120,9 +120,9 @@ internal class Mind
     {
       Grazing = true;
       p.Drive(Vector3.zero, 4f, 4f, dt);
-      if (Haynet.Net_ != null)
+      if (Haynet.Root != null)
       {
-        var face = Flat(Haynet.Net_.transform.position - pos);
+        var face = Flat(Haynet.Root.transform.position - pos);
         if (face.sqrMagnitude > 0.05f)
           p.Yaw = Mathf.MoveTowardsAngle(
             p.Yaw,
@@ -283,9 +283,9 @@ internal class Mind
       }
       // Cruise near whichever is higher of here and the target, a little
       // higher still on a long way, but never far above the target.
-      var c = flat.magnitude;
+      var across = flat.magnitude;
       // With pos.y 30, target.y 2 and 20 m to go, cruise is 33, which the next line cuts to 16.
-      float cruise = Mathf.Max(pos.y, target.y) + (c > 12f ? 3f : 0f);
+      float cruise = Mathf.Max(pos.y, target.y) + (across > 12f ? 3f : 0f);
       cruise = Mathf.Min(cruise, target.y + 14f);
 
       // Only as high as stays within its wandering distance of the centre.
@@ -295,23 +295,23 @@ internal class Mind
         // 38) and 30 m out, it can be at most about 23.3 m above the centre. At 38 m out or more,
         // it can be no higher than the centre.
         float range = Plugin.C.Wander.Value * 0.95f;
-        float out1 = Flat(pos - centre).magnitude;
+        float outward = Flat(pos - centre).magnitude;
         cruise = Mathf.Min(
           cruise,
-          centre.y + Mathf.Sqrt(Mathf.Max(0f, range * range - out1 * out1))
+          centre.y + Mathf.Sqrt(Mathf.Max(0f, range * range - outward * outward))
         );
       }
       // Right at the end: either up to the point it hovers at, or a little
       // below the target so it comes down onto it. Never below what's
       // under it.
       float y =
-        c > 7f ? cruise
+        across > 7f ? cruise
         : hoverThere ? target.y
         : target.y - 1f;
       y = Mathf.Max(y, Hazard.Over(new Vector3(pos.x, y, pos.z), 2f));
       // Across, speed drops to the distance left plus 0.5, and there is no drift inside 0.3 m.
       // Vertically, it moves 1.2 m/s per metre of gap, held to 5 m/s, so 2 m low gives 2.4 m/s up.
-      var v = c > 0.3f ? flat / c * Mathf.Min(speed, c + 0.5f) : Vector3.zero;
+      var v = across > 0.3f ? flat / across * Mathf.Min(speed, across + 0.5f) : Vector3.zero;
       want =
         v + Vector3.up * Mathf.Clamp((y - pos.y) * 1.2f, -5f, 5f);
     }

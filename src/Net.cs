@@ -177,7 +177,7 @@ internal static class Net
 
     internal static void SendInfo(Pegasus p, List<Cargo.Drop> drops = null, PlayerControllerB by = null)
     {
-        if (p.Net_ == null || !p.Net_.IsSpawned) return;
+        if (p.NetworkObject == null || !p.NetworkObject.IsSpawned) return;
         foreach (var c in Others.ToList()) SendInfoTo(p, c, drops, by);
     }
 
@@ -423,7 +423,7 @@ internal static class Net
         jar.Set(p.Data.Id, p.Data);
         SendJar(jar);
         // Despawn comes last; everything above still reads from p.
-        p.Net_.Despawn();
+        p.NetworkObject.Despawn();
     }
 
     private static void SayPutAway() => Hud.Say("Put away in an empty jar on the ship");
@@ -440,7 +440,7 @@ internal static class Net
         int n = 0;
         // Pegasi whose home jar is empty go first so they get it back. The rest go nearest the
         // ship first, so with too few jars the far ones stay out.
-        foreach (var p in Pegasus.All.Where(p => p && p.Data != null && !p.Data.Wild && !p.Dead && !p.Dying && p.Net_ && p.Net_.IsSpawned)
+        foreach (var p in Pegasus.All.Where(p => p && p.Data != null && !p.Data.Wild && !p.Dead && !p.Dying && p.NetworkObject && p.NetworkObject.IsSpawned)
             .OrderByDescending(p => jars.Any(j => j.HomeOf == p.Data.Id)) // those whose own jar is empty go first
                 .ThenBy(p => Vector3.Distance(p.transform.position, on)).ToList())
         {
@@ -484,13 +484,13 @@ internal static class Net
 
         foreach (var p in Pegasus.All.ToList())
         {
-            if (p == null || p.Net_ == null || !p.Net_.IsSpawned) continue;
+            if (p == null || p.NetworkObject == null || !p.NetworkObject.IsSpawned) continue;
             Plugin.Log.LogInfo(p.Data?.Name + " " + (stay ? "is staying at the Company" : "was left behind"));
             if (p.Rider >= 0) { p.SetRider(-1); SendInfo(p); }
             Cargo.DropAll(p);
             // Unless staying, its data is forgotten and will not be saved.
             if (p.Data != null && !stay) Store.All.Remove(p.Data.Id);
-            p.Net_.Despawn();
+            p.NetworkObject.Despawn();
         }
     }
 }

@@ -23,10 +23,10 @@ internal class Pegasus : MonoBehaviour
 
     internal static GameObject Prefab;
 
-    internal NetworkObject Net_;
+    internal NetworkObject NetworkObject;
     internal PegData Data;
     internal bool Known;
-    internal ulong Id => Net_.NetworkObjectId;
+    internal ulong Id => NetworkObject.NetworkObjectId;
 
     internal Vector3 Vel;
     internal float Yaw;
@@ -166,7 +166,7 @@ internal class Pegasus : MonoBehaviour
 
     private void Awake()
     {
-        Net_ = GetComponent<NetworkObject>();
+        NetworkObject = GetComponent<NetworkObject>();
         Pack = new GameObject("Pack").transform;
         Pack.SetParent(transform, false);
         Pack.localPosition = new Vector3(0f, 1.6f, -0.6f);
@@ -204,7 +204,7 @@ internal class Pegasus : MonoBehaviour
 
     private void Update()
     {
-        if (StartOfRound.Instance == null || !Net_.IsSpawned) return;
+        if (StartOfRound.Instance == null || !NetworkObject.IsSpawned) return;
         // Clamped so a frame hitch can't move it more than 0.1 s worth in one step.
         var dt = Mathf.Min(Time.deltaTime, 0.1f);
         // Asks the host for info every 2 s until it arrives.
@@ -395,14 +395,14 @@ internal class Pegasus : MonoBehaviour
             // faster than 4 m/s at any speed.
             if (Vel.y < -2.2f && s > 1f || Vel.y < -4f)
                 Anim.Play("glide", 1f, 0.3f);
-            else if (s < Tall)
+            else if (s < 2.5f)
                 Anim.Play("hover", 1.1f + Mathf.Clamp(Vel.y, 0f, 5f) * 0.08f, 0.3f);
             else
                 Anim.Play("fly", Mathf.Lerp(1f, 1.5f, s / cruise), 0.3f);
         }
         else if (s < 0.25f)
             Anim.Play(Rider < 0 && Mind.Grazing ? "graze" : "idle", 1f, 0.5f);
-        else if (s < TallRidden)
+        else if (s < 3.5f)
             Anim.Play("walk", s / (Model.WalkSpeed * Model.Scale), 0.25f);
         else
             Anim.Play("gallop", Mathf.Lerp(1.2f, 2.3f, s / cruise), 0.25f);
@@ -559,19 +559,19 @@ internal class Pegasus : MonoBehaviour
             // Keeps the capsule top above its bottom when raise lifts the bottom past Height -
             // Radius.
             var top = pos + Vector3.up * Mathf.Max(Radius + raise + 0.01f, Height - Radius);
-            var hit_ = Physics.CapsuleCast(bottom, top, Radius, dir, out var hit, dist + 0.03f, Solid,
+            var blocked = Physics.CapsuleCast(bottom, top, Radius, dir, out var hit, dist + 0.03f, Solid,
                 QueryTriggerInteraction.Ignore);
             // Head and tail spheres stick out past the capsule, so the nearest of all the hits
             // limits the move.
             foreach (var e in Ends)
                 if (Physics.SphereCast(EndAt(pos, yaw, e), e.Size, dir, out var h2, dist + 0.03f, Solid,
-                    QueryTriggerInteraction.Ignore) && (!hit_ || h2.distance < hit.distance))
+                    QueryTriggerInteraction.Ignore) && (!blocked || h2.distance < hit.distance))
                 {
                     hit = h2;
-                    hit_ = true;
+                    blocked = true;
                 }
 
-            if (!hit_)
+            if (!blocked)
             {
                 pos += move;
                 break;

@@ -96,7 +96,7 @@ internal class Cfg(ConfigFile c)
   /// <summary>
   /// The 0.1 minimum keeps every riding speed, time and rate above zero.
   /// </summary>
-  public readonly ConfigEntry<float> Speed = Fr(
+  public readonly ConfigEntry<float> Speed = BindFloat(
     c,
     "Riding",
     "Speed",
@@ -105,7 +105,7 @@ internal class Cfg(ConfigFile c)
     5f,
     "How fast it goes, compared with a running player who isn't carrying anything. It's the same on the ground and in the air."
   );
-  public readonly ConfigEntry<float> WeightEffect = Fr(
+  public readonly ConfigEntry<float> WeightEffect = BindFloat(
     c,
     "Riding",
     "WeightEffect",
@@ -114,7 +114,7 @@ internal class Cfg(ConfigFile c)
     2f,
     "How much weight slows it, compared with how much it slows a player. 0.25 = a quarter as much, so 105 lb leaves it at 80% speed."
   );
-  public readonly ConfigEntry<float> StartTime = Fr(
+  public readonly ConfigEntry<float> StartTime = BindFloat(
     c,
     "Riding",
     "SecondsToFullSpeed",
@@ -123,7 +123,7 @@ internal class Cfg(ConfigFile c)
     10f,
     "How long it takes to reach full speed."
   );
-  public readonly ConfigEntry<float> GroundStop = Fr(
+  public readonly ConfigEntry<float> GroundStop = BindFloat(
     c,
     "Riding",
     "SecondsToStopOnGround",
@@ -132,7 +132,7 @@ internal class Cfg(ConfigFile c)
     10f,
     "How long it takes to stop from full speed on the ground."
   );
-  public readonly ConfigEntry<float> AirStop = Fr(
+  public readonly ConfigEntry<float> AirStop = BindFloat(
     c,
     "Riding",
     "SecondsToStopInAir",
@@ -141,7 +141,7 @@ internal class Cfg(ConfigFile c)
     20f,
     "How long it takes to stop from full speed in the air, before it hovers."
   );
-  public readonly ConfigEntry<float> GroundTurn = Fr(
+  public readonly ConfigEntry<float> GroundTurn = BindFloat(
     c,
     "Riding",
     "TurnOnGround",
@@ -150,7 +150,7 @@ internal class Cfg(ConfigFile c)
     720f,
     "How fast it turns on the ground, in degrees a second."
   );
-  public readonly ConfigEntry<float> AirTurn = Fr(
+  public readonly ConfigEntry<float> AirTurn = BindFloat(
     c,
     "Riding",
     "TurnInAir",
@@ -159,7 +159,7 @@ internal class Cfg(ConfigFile c)
     720f,
     "How fast it turns in the air, in degrees a second."
   );
-  public readonly ConfigEntry<float> Climb = Fr(
+  public readonly ConfigEntry<float> Climb = BindFloat(
     c,
     "Riding",
     "ClimbSpeed",
@@ -171,7 +171,7 @@ internal class Cfg(ConfigFile c)
   /// <summary>
   /// FlyingSeconds and RestSeconds never go below 1 second.
   /// </summary>
-  public readonly ConfigEntry<float> Stamina = Fr(
+  public readonly ConfigEntry<float> Stamina = BindFloat(
     c,
     "Riding",
     "FlyingSeconds",
@@ -180,7 +180,7 @@ internal class Cfg(ConfigFile c)
     3600f,
     "How long it can stay in the air, including hovering. When it runs out, it glides down."
   );
-  public readonly ConfigEntry<float> Rest = Fr(
+  public readonly ConfigEntry<float> Rest = BindFloat(
     c,
     "Riding",
     "RestSeconds",
@@ -189,7 +189,7 @@ internal class Cfg(ConfigFile c)
     3600f,
     "How long it takes to get all its stamina back on the ground."
   );
-  public readonly ConfigEntry<float> MaxHeight = Fr(
+  public readonly ConfigEntry<float> MaxHeight = BindFloat(
     c,
     "Riding",
     "MaxHeight",
@@ -219,7 +219,7 @@ internal class Cfg(ConfigFile c)
     Key.U,
     "The key that unloads every saddlebag into the ship, when the pegasus is close to it. Each player can choose their own."
   );
-  public readonly ConfigEntry<float> RidingHunger = Fr(
+  public readonly ConfigEntry<float> RidingHunger = BindFloat(
     c,
     "Food and health",
     "RidingHunger",
@@ -228,7 +228,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "How much of its food it uses each minute while it's being ridden with no weight (%). It's twice as much at 200 lb, and keeps going up after that."
   );
-  public readonly ConfigEntry<float> IdleHunger = Fr(
+  public readonly ConfigEntry<float> IdleHunger = BindFloat(
     c,
     "Food and health",
     "IdleHunger",
@@ -237,7 +237,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "How much of its food it uses each minute when nobody is riding it and it can't graze: in the air, or at the Company (%)."
   );
-  public readonly ConfigEntry<float> Grazing = Fr(
+  public readonly ConfigEntry<float> Grazing = BindFloat(
     c,
     "Food and health",
     "GrazingPerTrip",
@@ -264,7 +264,7 @@ internal class Cfg(ConfigFile c)
       new AcceptableValueRange<int>(0, 10000)
     )
   );
-  public readonly ConfigEntry<float> CarrotFood = Fr(
+  public readonly ConfigEntry<float> CarrotFood = BindFloat(
     c,
     "Food and health",
     "CarrotFood",
@@ -273,7 +273,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "How much food a carrot gives a tame pegasus (%). It tames a wild one instead."
   );
-  public readonly ConfigEntry<float> Healing = Fr(
+  public readonly ConfigEntry<float> Healing = BindFloat(
     c,
     "Food and health",
     "HealingPerMinute",
@@ -282,7 +282,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "How much health it gets back each minute when it's more than half full (%)."
   );
-  public readonly ConfigEntry<float> LightningDamage = Fr(
+  public readonly ConfigEntry<float> LightningDamage = BindFloat(
     c,
     "Food and health",
     "LightningDamage",
@@ -297,7 +297,7 @@ internal class Cfg(ConfigFile c)
     false,
     "Hits from other players on its rider hurt it too."
   );
-  public readonly ConfigEntry<float> WildSafest = Fr(
+  public readonly ConfigEntry<float> WildSafest = BindFloat(
     c,
     "Wild pegasi",
     "ChanceOnSafestMoons",
@@ -306,7 +306,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "The chance each day that there's a wild pegasus on a moon with the safest risk level, D (%). Moons in between get a chance in between. There's never more than one a day, and never any at the Company."
   );
-  public readonly ConfigEntry<float> WildRiskiest = Fr(
+  public readonly ConfigEntry<float> WildRiskiest = BindFloat(
     c,
     "Wild pegasi",
     "ChanceOnRiskiestMoons",
@@ -321,7 +321,7 @@ internal class Cfg(ConfigFile c)
     "",
     "Your own chances for some moons, which replace the ones above. For example: Experimentation:10, March:0"
   );
-  public readonly ConfigEntry<float> TameChance = Fr(
+  public readonly ConfigEntry<float> TameChance = BindFloat(
     c,
     "Wild pegasi",
     "TameChance",
@@ -330,7 +330,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "The chance that jumping on a wild one tames it the first time (%)."
   );
-  public readonly ConfigEntry<float> TameBonus = Fr(
+  public readonly ConfigEntry<float> TameBonus = BindFloat(
     c,
     "Wild pegasi",
     "TameChanceAfterEachThrow",
@@ -339,7 +339,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "How much that chance goes up each time it throws someone off (%). Jumping off early doesn't change it."
   );
-  public readonly ConfigEntry<float> ThrowMin = Fr(
+  public readonly ConfigEntry<float> ThrowMin = BindFloat(
     c,
     "Wild pegasi",
     "ThrowHeightAtLeast",
@@ -348,7 +348,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "The lowest it climbs before it throws its rider off (m). The fall does normal damage: the game starts hurting you at about 19 m, and about 31 m kills you."
   );
-  public readonly ConfigEntry<float> ThrowMax = Fr(
+  public readonly ConfigEntry<float> ThrowMax = BindFloat(
     c,
     "Wild pegasi",
     "ThrowHeightAtMost",
@@ -357,7 +357,7 @@ internal class Cfg(ConfigFile c)
     100f,
     "The highest it climbs before it throws its rider off (m)."
   );
-  public readonly ConfigEntry<float> Volume = Fr(
+  public readonly ConfigEntry<float> Volume = BindFloat(
     c,
     "Sounds",
     "Volume",
@@ -370,7 +370,7 @@ internal class Cfg(ConfigFile c)
   /// Mind uses 0.95 of this for walks and flight height, and 0.9 for picked spots, so it never
   /// quite reaches the full distance.
   /// </summary>
-  public readonly ConfigEntry<float> Wander = Fr(
+  public readonly ConfigEntry<float> Wander = BindFloat(
     c,
     "Wandering",
     "Distance",
@@ -383,7 +383,7 @@ internal class Cfg(ConfigFile c)
   /// ReturnMin and ReturnMax may be set either way round, because Mind.NextReturn takes the smaller
   /// as the low end.
   /// </summary>
-  public readonly ConfigEntry<float> ReturnMin = Fr(
+  public readonly ConfigEntry<float> ReturnMin = BindFloat(
     c,
     "Wandering",
     "ReturnAfterAtLeast",
@@ -392,7 +392,7 @@ internal class Cfg(ConfigFile c)
     3600f,
     "The shortest time before it goes back to its jar (seconds)."
   );
-  public readonly ConfigEntry<float> ReturnMax = Fr(
+  public readonly ConfigEntry<float> ReturnMax = BindFloat(
     c,
     "Wandering",
     "ReturnAfterAtMost",
@@ -404,7 +404,7 @@ internal class Cfg(ConfigFile c)
   /// <summary>
   /// At 0, it leaves the jar on the first Think after it gets there.
   /// </summary>
-  public readonly ConfigEntry<float> WaitAtJar = Fr(
+  public readonly ConfigEntry<float> WaitAtJar = BindFloat(
     c,
     "Wandering",
     "WaitAtJar",
@@ -418,13 +418,13 @@ internal class Cfg(ConfigFile c)
   /// Every float entry goes through here so that it gets a range; lo and hi are the lowest and
   /// highest values kept.
   /// </summary>
-  private static ConfigEntry<float> Fr(
-    ConfigFile f,
-    string s,
-    string k,
-    float v,
+  private static ConfigEntry<float> BindFloat(
+    ConfigFile file,
+    string section,
+    string key,
+    float value,
     float lo,
     float hi,
-    string d
-  ) => f.Bind(s, k, v, new ConfigDescription(d, new AcceptableValueRange<float>(lo, hi)));
+    string description
+  ) => file.Bind(section, key, value, new ConfigDescription(description, new AcceptableValueRange<float>(lo, hi)));
 }

@@ -314,8 +314,8 @@ internal static class Riding {
 		}
 		var up = new List<Transform>();
 		// The chain runs hips-side first; without spine.004 it stays empty and only the hips turn.
-		for (var t2 = t.Hips.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == "spine.004"); t2 != null && t2 != t.Hips; t2 = t2.parent) {
-			up.Insert(0, t2);
+		for (var bone = t.Hips.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == "spine.004"); bone != null && bone != t.Hips; bone = bone.parent) {
+			up.Insert(0, bone);
 		}
 		t.Up = up.ToArray();
 		t.Was = new Quaternion[up.Count];

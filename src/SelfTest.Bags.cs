@@ -222,7 +222,7 @@ internal static partial class SelfTest
         Net.Act("close", jar.NetworkObjectId, p.Id);
         yield return Wait(0.6f);
         Check("bags: it can't go in its jar until they're empty", () =>
-            jar.Peg == -1 && p != null && p.Net_.IsSpawned && p.Bagged.Count == 8 ? null : $"the jar holds {jar.Peg}");
+            jar.Peg == -1 && p != null && p.NetworkObject.IsSpawned && p.Bagged.Count == 8 ? null : $"the jar holds {jar.Peg}");
         Check("bags: they can't be unloaded far from the ship", () => {
             // Already by the ship, the check passes without trying to unload.
             if (Cargo.ByShip(p)) return null;

@@ -181,12 +181,12 @@ static partial class SelfTest
         Plugin.C.PutAway.ConfigFile.SaveOnConfigSet = false;
         Plugin.C.PutAway.Value = true;
 
-        var gordion = Array.FindIndex(sor.levels, l => l.sceneName == "Level1Experimentation");
-        sor.levels[gordion].currentWeather = LevelWeatherType.None;
+        var moon = Array.FindIndex(sor.levels, l => l.sceneName == "Level1Experimentation");
+        sor.levels[moon].currentWeather = LevelWeatherType.None;
         // The level only changes when needed, which skips the 12 s wait.
-        if (sor.currentLevelID != gordion)
+        if (sor.currentLevelID != moon)
         {
-            sor.ChangeLevelServerRpc(gordion, Object.FindObjectOfType<Terminal>().groupCredits);
+            sor.ChangeLevelServerRpc(moon, Object.FindObjectOfType<Terminal>().groupCredits);
             yield return new WaitForSecondsRealtime(12);
         }
         sor.StartGameServerRpc();
@@ -263,14 +263,14 @@ static partial class SelfTest
         while (Time.realtimeSinceStartup < until && !sor.inShipPhase)
         {
             // It may be despawned mid-loop; furthest and nearest then keep their last values.
-            if (far != null && far.Net_ != null && far.Net_.IsSpawned)
+            if (far != null && far.NetworkObject != null && far.NetworkObject.IsSpawned)
             {
                 // Pinned there every frame with no velocity, so it is still far away when the ship
                 // goes.
                 far.Place(away); far.Vel = Vector3.zero;
                 furthest = Vector3.Distance(far.transform.position, elevator);
             }
-            if (ridden != null && ridden.Net_ != null && ridden.Net_.IsSpawned)
+            if (ridden != null && ridden.NetworkObject != null && ridden.NetworkObject.IsSpawned)
                 nearest = Vector3.Distance(ridden.transform.position, elevator);
             yield return null;
         }
@@ -290,7 +290,7 @@ static partial class SelfTest
         Check("depart: the ridden one is in the spare jar", () =>
             other == null ? "it came back without it" : other != spare ? "it's in another jar" : null);
         Check("depart: the furthest one was left behind for good", () =>
-            far == null || far.Net_ == null || !far.Net_.IsSpawned ? null : "it came back with the ship");
+            far == null || far.NetworkObject == null || !far.NetworkObject.IsSpawned ? null : "it came back with the ship");
         // Two jars means only the first jar and the spare were kept.
         Check("depart: none are outdoors, and only the ship's two jars are left", () =>
             Pegasus.All.Count == 0 && Object.FindObjectsOfType<Jar>().Length == 2 ? null : $"{Pegasus.All.Count} outdoors, {Object.FindObjectsOfType<Jar>().Length} jars");

@@ -190,7 +190,7 @@ internal static partial class SelfTest
         var term = Object.FindObjectOfType<Terminal>();
 
         Check("hay: the haynet is there, and empty", () =>
-            Haynet.Net_ == null ? "it isn't" : Haynet.Hay > 0 ? $"{Haynet.Hay} in it" : null);
+            Haynet.Root == null ? "it isn't" : Haynet.Hay > 0 ? $"{Haynet.Hay} in it" : null);
 
         Check("hay: the store lists it", () =>
         {
@@ -229,13 +229,13 @@ internal static partial class SelfTest
                 ? $"{term.groupCredits} credits: {again}" : null);
 
         Check("hay: the hay is showing", () =>
-            Haynet.Net_.transform.Find("Hay").gameObject.activeSelf ? null : "it isn't");
+            Haynet.Root.transform.Find("Hay").gameObject.activeSelf ? null : "it isn't");
         term.groupCredits = credits;
 
         // Nothing overlaps the net, and a pegasus fits where it stands by it.
         Check("hay: nothing is in the way of the net, or of where a pegasus stands", () =>
         {
-            var t = Haynet.Net_.transform;
+            var t = Haynet.Root.transform;
             int mask = sor.collidersAndRoomMaskAndDefault;
             // Two sphere heights along the net, each 0.42 in radius.
             foreach (float up in new[] { 0.35f, 0.7f })
@@ -257,13 +257,13 @@ internal static partial class SelfTest
 
         // The height of the net over the ground by it.
         if (Haynet.Stand(out var under))
-            Note($"hay: the bottom of the net is {Haynet.Net_.transform.position.y - under.y:0.0} m above the ground");
+            Note($"hay: the bottom of the net is {Haynet.Root.transform.position.y - under.y:0.0} m above the ground");
         Check("hay: there's ground to stand on by it", () =>
             Haynet.Stand(out var ahead) ? null : "there isn't");
 
         if (Haynet.Stand(out var stand))
         {
-            var t = Haynet.Net_.transform;
+            var t = Haynet.Root.transform;
             // It starts 9 m in front of its place by the net, so it must walk there.
             Vector3 from = stand + t.forward * 9;
             Stand(p, from);
@@ -470,7 +470,7 @@ internal static partial class SelfTest
         // And now it can go in a jar.
         Check("wild: now it can go in a jar", () =>
             w.Data.Wild || w.Dead || w.Bagged.Count != 0 ? "it can't" : null);
-        w.Net_.Despawn();
+        w.NetworkObject.Despawn();
         yield return Wait(0.5f);
 
         // One tamed with a carrot, and the carrot goes with it.
@@ -486,7 +486,7 @@ internal static partial class SelfTest
         yield return Wait(1.2f);
         Check("wild: a carrot tames one straight away, and is used up", () =>
             second.Data.Wild ? "still wild" : carrot == null ? null : "the carrot is still here");
-        second.Net_.Despawn();
+        second.NetworkObject.Despawn();
         // Real input again for whatever runs next.
         Riding.Pretend = null;
         yield return Wait(0.5f);

@@ -88,9 +88,9 @@ namespace PegasusMod
 
                 // Each is despawned only if still spawned, so one already gone is not despawned
                 // twice.
-                if (p != null && p.Net_ != null && p.Net_.IsSpawned)
+                if (p != null && p.NetworkObject != null && p.NetworkObject.IsSpawned)
                 {
-                    p.Net_.Despawn();
+                    p.NetworkObject.Despawn();
                 }
                 if (jar != null && jar.IsSpawned)
                 {

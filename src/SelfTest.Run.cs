@@ -222,11 +222,11 @@ namespace PegasusMod
 			// first 10 m step outside Area. If every heading has 0 m, yaw0 is kept.
 			for (var a = 0; a < 24; a++)
 			{
-				var dir2 = Quaternion.Euler(0f, a * 15f, 0f) * Vector3.forward;
-				var ahead = Physics.SphereCast(p.transform.position + Vector3.up * 1.5f, 2f, dir2, out var cast, 150f, solid, QueryTriggerInteraction.Ignore) ? cast.distance : 150f;
+				var dir = Quaternion.Euler(0f, a * 15f, 0f) * Vector3.forward;
+				var ahead = Physics.SphereCast(p.transform.position + Vector3.up * 1.5f, 2f, dir, out var cast, 150f, solid, QueryTriggerInteraction.Ignore) ? cast.distance : 150f;
 				for (var s = 10f; s < ahead; s += 10f)
 				{
-					var q = p.transform.position + dir2 * s;
+					var q = p.transform.position + dir * s;
 					if (q.x < Area.Min.x || q.x > Area.Max.x || q.z < Area.Min.z || q.z > Area.Max.z) { ahead = s; break; }
 				}
 				if (ahead > room) { room = ahead; air = a * 15f; }

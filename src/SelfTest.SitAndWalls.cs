@@ -141,10 +141,10 @@ namespace PegasusMod {
             yield return Mount(p, me);
 
             // The ground run comes first, then the same tests after climbing.
-            foreach (bool sitting in new[] { false, true }) {
-                string state = sitting ? "flying" : "on the ground";
+            foreach (bool flying in new[] { false, true }) {
+                string state = flying ? "flying" : "on the ground";
                 yield return Place(spot, 0f);
-                if (sitting) {
+                if (flying) {
                     // Holds Up for 1.5 s to climb, then waits 2 s for it to settle before the wall
                     // goes in.
                     keys.Up = true;
@@ -168,7 +168,7 @@ namespace PegasusMod {
                 Check("walls, " + state + ": it reaches the wall, but its head doesn't go in", () => gap < 1.5f && worst < 0.3f ? null : $"{gap:0.00} m short, {worst:0.00} m in");
 
                 // A picture of it standing beside a wall, so the thing being checked is visible.
-                if (!sitting) yield return Picture("22-at-a-wall", () => p.transform.position, p.Yaw + 110, 5, 0.6f, false, 1f);
+                if (!flying) yield return Picture("22-at-a-wall", () => p.transform.position, p.Yaw + 110, 5, 0.6f, false, 1f);
 
                 keys.Move = Vector2.zero;
                 // Quarter-speed turns through each quarter, ending at 0 so it faces the wall again
