@@ -201,8 +201,7 @@ internal static class Net
             // 16 bytes are used: the id and two floats, read back in this order by the MCare
             // handler.
             using var w = new FastBufferWriter(32, Allocator.Temp);
-            var id = p.Id;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(p.Id);
             w.WriteValueSafe(p.Data.Food);
             w.WriteValueSafe(p.Data.Health);
             NM.CustomMessagingManager.SendNamedMessage(MCare, c, w, NetworkDelivery.ReliableSequenced);
@@ -261,10 +260,8 @@ internal static class Net
         // 64 bytes covers the 41 written: 8 id, 12 and 12 for the vectors, 4 yaw, 1 air, 4
         // stamina. The MState handler reads them in this same order.
         var w = new FastBufferWriter(64, Allocator.Temp);
-        var id = p.Id;
-        w.WriteValueSafe(id);
-        Vector3 where = p.Where, v = p.Vel;
-        w.WriteValueSafe(where); w.WriteValueSafe(v);
+        w.WriteValueSafe(p.Id);
+        w.WriteValueSafe(p.Where); w.WriteValueSafe(p.Vel);
         w.WriteValueSafe(p.Yaw); w.WriteValueSafe(p.Air);
         w.WriteValueSafe(p.Stamina);
         return w;
@@ -363,12 +360,12 @@ internal static class Net
         }
     }
 
-    private static void Open(Jar jar, GameNetcodeStuff.PlayerControllerB player)
+    private static void Open(Jar jar, PlayerControllerB player)
     {
         if (jar.Peg <= 0 || !Jar.CanOpen(player)) return;
         if (Vector3.Distance(jar.transform.position, player.transform.position) > 8f) return;
         // Only yaw is used, so looking up or down does not move the spot off level.
-        var fwd = UnityEngine.Quaternion.Euler(0, player.transform.eulerAngles.y, 0) * Vector3.forward;
+        var fwd = Quaternion.Euler(0, player.transform.eulerAngles.y, 0) * Vector3.forward;
         var at = player.transform.position + fwd * 2.5f;
         // The line is cast at chest height. If it is blocked, or there is no ground 2.5 ahead, it
         // comes out where the player stands.
@@ -389,7 +386,7 @@ internal static class Net
 
     internal static Pegasus LetOut(PegData data, Vector3 at, float yaw, Jar jar)
     {
-        var go = UnityEngine.Object.Instantiate(Pegasus.Prefab, at, UnityEngine.Quaternion.Euler(0, yaw, 0));
+        var go = UnityEngine.Object.Instantiate(Pegasus.Prefab, at, Quaternion.Euler(0, yaw, 0));
         var p = go.GetComponent<Pegasus>();
         p.Data = data; p.Stamina = data.Stamina; p.Yaw = yaw; p.Home = at;
         // Stays and Kept are cleared while it is out. The save keeps data only while it is in a
@@ -403,7 +400,7 @@ internal static class Net
         return p;
     }
 
-    private static void Close(Jar jar, Pegasus p, GameNetcodeStuff.PlayerControllerB player)
+    private static void Close(Jar jar, Pegasus p, PlayerControllerB player)
     {
         if (jar.Peg > 0 || p == null || p.Rider >= 0 || p.Data == null || p.Data.Wild || p.Dead || p.Dying) return;
         if (p.Bagged.Count > 0 || player.isPlayerDead) return;

@@ -129,7 +129,7 @@ internal static class Riding {
 			}
 			var p = Pegasus.RiddenBy(__instance);
 			if (p != null && !__instance.isPlayerDead && __instance.inAnimationWithEnemy == null) {
-				Riding.Sit(__instance, p);
+				Sit(__instance, p);
 			}
 		}
 

@@ -253,7 +253,7 @@ static partial class SelfTest
         Net.SendInfo(ridden);
 
         yield return Wait(1);
-        Check("depart: the player is riding", () => ridden.Rider == (int)me.playerClientId ? null : $"riding the wrong one, or none");
+        Check("depart: the player is riding", () => ridden.Rider == (int)me.playerClientId ? null : "riding the wrong one, or none");
         sor.EndGameServerRpc((int)me.playerClientId);
 
         // A point 80 m from the ship, in the direction of the far pegasus.
@@ -336,6 +336,6 @@ static partial class SelfTest
         Check("fired: a new jar gets a new pegasus", () =>
             fresh != null && !ids.Contains(fresh.Peg) ? null : "it got an old one");
         Check("no Pegasus errors in the log", () =>
-            SelfTest.errors.Count > 0 ? SelfTest.errors[0] : null);
+            errors.Count > 0 ? errors[0] : null);
     }
 }

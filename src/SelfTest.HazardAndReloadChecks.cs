@@ -48,7 +48,7 @@ namespace PegasusMod
             var wet = Hazard.Body(p.transform.position, 0f);
             float started = Time.time;
             yield return Until(() => !Hazard.Body(p.transform.position, 0f), 15f);
-            Note($"{"made-up"}: it got out of the water in {Time.time - started:0.0} s");
+            Note($"made-up: it got out of the water in {Time.time - started:0.0} s");
             Check("made-up: if it's in water, it gets out", () =>
                 new WaterChecks { p = p, wet = wet }.CameOut());
 
@@ -63,7 +63,7 @@ namespace PegasusMod
             yield return Until(() => p.Mind.Returns > returns, 60f);
             // The pool is 3 m tall, so its top is 1.5 m above its centre.
             float top = pool.transform.position.y + 1.5f;
-            Note($"{"made-up"}: with its jar under water, it's {Flat(p.transform.position - jar.transform.position):0.000} m to the side, {p.transform.position.y - top:0.00} m above the water, in the air {p.Air}");
+            Note($"made-up: with its jar under water, it's {Flat(p.transform.position - jar.transform.position):0.000} m to the side, {p.transform.position.y - top:0.00} m above the water, in the air {p.Air}");
             Check("made-up: if its jar is under water, it hovers right above it instead",
                 () => new WaterChecks { p = p, jar = jar, returns = returns, top = top }.Hovering());
             // Raising the water by 1.5 m while asking for only 1.2 m of climb leaves 0.3 m of
@@ -111,7 +111,7 @@ namespace PegasusMod
                 closest = Mathf.Min(closest, pool.transform.position.z - 10f - p.transform.position.z);
             }
 
-            Note($"{"made-up"}: going 9 m/s towards water 6 m away when its rider got off, it came within {closest:0.0} m of it");
+            Note($"made-up: going 9 m/s towards water 6 m away when its rider got off, it came within {closest:0.0} m of it");
             Check("made-up: it doesn't slide into water when its rider gets off",
                 () => went ? "it slid into the water" : null);
             Object.DestroyImmediate(pool);

@@ -26,12 +26,12 @@ namespace PegasusMod
 			Plugin.C.WildSafest.Value = Plugin.C.WildRiskiest.Value = 0f;
 			Plugin.C.MoonChances.Value = "";
 
-			var pre = (QuickMenuManager)null;
+			QuickMenuManager pre = null;
 			// pre is assigned inside the condition, and is still null if 60 s pass without a
 			// QuickMenuManager.
 			yield return Until(() => (pre = UnityEngine.Object.FindObjectOfType<QuickMenuManager>()) != null, 60f);
 
-			// ---------------------------------------------- 1. into the ship
+			// into the ship
 			if (pre == null) { Check("launch screen", () => "QuickMenuManager not found"); yield break; }
 			// Realtime waits ignore Time.timeScale, so they still run out while the game is paused
 			// or slowed.

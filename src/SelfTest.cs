@@ -348,9 +348,9 @@ namespace PegasusMod
 
         static void DeleteTestSave()
         {
-            string d = System.IO.Path.Combine(Application.persistentDataPath, SaveName);
+            string d = Path.Combine(Application.persistentDataPath, SaveName);
             // There is nothing to delete when the save doesn't exist.
-            if (System.IO.File.Exists(d)) System.IO.File.Delete(d);
+            if (File.Exists(d)) File.Delete(d);
         }
 
         static void Finish()
