@@ -490,7 +490,7 @@ namespace PegasusMod
             switch (Pattern)
             {
                 case White.Tobiano:
-                    if (part == Region.Body | hair || IsLeg(part))
+                    if (part == Region.Body || hair || IsLeg(part))
                     {
                         // The bounds run high to low, so white rises as the argument falls below
                         // zero.

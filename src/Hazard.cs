@@ -207,7 +207,7 @@ internal static class Hazard
 
             // Limited to the distance to ground, so a deadly trigger beneath the ground doesn't
             // count.
-            if (z.Shape.Raycast(down, out RaycastHit inner, hit.distance))
+            if (z.Shape.Raycast(down, out _, hit.distance))
             {
                 return false;
             }
@@ -248,7 +248,7 @@ internal static class Hazard
 
             // Casts from 2.6 m above over 5.2 m, so ground must lie within 2.6 m above or below
             // the spot's level.
-            if (!Physics.Raycast(side + Vector3.up * 2.6f, Vector3.down, out RaycastHit beyond,
+            if (!Physics.Raycast(side + Vector3.up * 2.6f, Vector3.down, out _,
                 5.2f, Solid, QueryTriggerInteraction.Ignore))
             {
                 return false;

@@ -457,12 +457,12 @@ internal static class Net
         if (n > 0)
         {
             SayPutAway();
-            foreach (var c2 in Others.ToList())
+            foreach (var client in Others.ToList())
             {
                 // Receivers only show the notice; the count is never read.
                 using var w = new FastBufferWriter(4, Allocator.Temp);
                 w.WriteValueSafe(n);
-                NM.CustomMessagingManager.SendNamedMessage(MAway, c2, w, NetworkDelivery.ReliableSequenced);
+                NM.CustomMessagingManager.SendNamedMessage(MAway, client, w, NetworkDelivery.ReliableSequenced);
             }
         }
         return n;
