@@ -80,8 +80,8 @@ namespace PegasusMod {
                     chest0 = chest;
                 }
                 float headTurn = Mathf.DeltaAngle(head0, YawOf(head.TransformDirection(tip)));
-                float left = p.transform.InverseTransformPoint(legs[2].position).x;
-                float right = p.transform.InverseTransformPoint(legs[5].position).x;
+                float left = On(legs[2]).x;
+                float right = On(legs[5]).x;
                 Note($"sit: looking {turn:0} degrees round (player {body:0}, camera {camera:0}): hips {hipsOff:0}, chest {chest - chest0:0}, head {headTurn:0}; feet at {left:0.00} and {right:0.00} m");
                 Check($"sit: looking {turn:0} degrees round, the player and their camera really face that way",
                     () => Mathf.Abs(Mathf.DeltaAngle(body, turn)) < 4 && Mathf.Abs(Mathf.DeltaAngle(camera, turn)) < 4 ? null : $"player {body:0}, camera {camera:0}");
